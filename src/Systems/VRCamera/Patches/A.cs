@@ -1,0 +1,7 @@
+namespace Plugin.Systems.VRCamera.Patches
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    class A { }
+}
