@@ -2,7 +2,7 @@ using HarmonyLib;
 using Plugin.Systems.Controllers;
 using Plugin.Systems.VRCamera.Patches;
 using UnityEngine;
-using Vars = Plugin.Systems.Vars;
+using Vars = Plugin.Vars;
 // ReSharper disable InconsistentNaming
 
 namespace Plugin.Patches.ULTRAKILL

@@ -8,7 +8,7 @@ using Plugin.Systems.UI.Patches;
 using Plugin.Systems.VRCamera;
 using UnityEngine;
 using UnityEngine.XR;
-using Vars = Plugin.Utilities.Vars;
+using Vars = Plugin.Vars;
 
 
 namespace Plugin.Systems.Feedback {

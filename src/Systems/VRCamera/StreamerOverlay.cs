@@ -142,7 +142,7 @@ namespace Plugin.Systems.VRCamera
             // The Canvas is left alone: LateUpdate turns it on and off with StreamerView.Showing,
             // and forcing it on would show the screen while it is meant to be hidden.
             foreach (Behaviour bh in Behaviours)
-                if (!bh.enabled && bh is not Canvas)
+                if (!bh.enabled && bh is not UnityEngine.Canvas)
                 {
                     bh.enabled = true;
                     Note(bh.GetType().Name + " was disabled");

@@ -87,9 +87,9 @@ internal sealed class StreamerView : MonoBehaviour
 
     private void Update()
     {
-        if (Plugin.Prefs.ConfigMaster.ToggleStreamerView is { } K && Input.GetKeyDown(K))
+        if (Plugin.Prefs.ConfigMaster.ToggleStreamerView is { } K && UnityEngine.Input.GetKeyDown(K))
             Toggle();
-        if (Plugin.Prefs.ConfigMaster.CycleComparison is { } C && Input.GetKeyDown(C))
+        if (Plugin.Prefs.ConfigMaster.CycleComparison is { } C && UnityEngine.Input.GetKeyDown(C))
             CycleComparison();
     }
 
