@@ -81,8 +81,11 @@ public class Camera : Behaviour
         clearFlags = o.clearFlags; backgroundColor = o.backgroundColor; targetTexture = o.targetTexture; stereoTargetEye = o.stereoTargetEye; rect = o.rect; Aspect = o.Aspect; Proj = o.Proj; View = o.View;
         transform.SetPositionAndRotation(o.transform.position, o.transform.rotation); gameObject.layer = o.gameObject.layer;
     }
+    public delegate void CameraCallback(Camera cam);
+    /// <summary>Called as any camera starts to draw.</summary>
+    public static CameraCallback onPreRender;
     /// <summary>Draws nothing; counts the render.</summary>
-    public void Render() => RenderCount++;
+    public void Render() { onPreRender?.Invoke(this); RenderCount++; }
 }
 
 /// <summary>The game window; width and height are host knobs.</summary>

@@ -15,10 +15,12 @@ namespace Valve.VR
         Any, LeftHand, RightHand, LeftFoot, RightFoot, LeftShoulder, RightShoulder, Waist, Chest, Head, Gamepad, Camera, Keyboard, Treadmill
     }
 
-    /// <summary>Input system state. Knobs: initialized (true once SteamVR input is up), Known (the manifest's action paths).</summary>
+    /// <summary>Input system state. Knobs: initialized (true once SteamVR input is up), Known (the manifest's action paths), Fault.</summary>
     public static class SteamVR_Input
     {
         public static bool initialized = true;
+        /// <summary>Knob: while set, a skeleton update throws it, as a failing runtime call.</summary>
+        public static Exception Fault;
         public static readonly List<string> Known = SteamVR_Input_ActionSet_default.Names
             .Select(N => "/actions/default/in/" + N).Append("/actions/default/out/Haptic").ToList();
         public static void Initialize(bool force = false) => initialized = true;
@@ -59,6 +61,9 @@ namespace Valve.VR
     public class SteamVR_Action_Boolean : SteamVR_Action
     {
         private readonly Dictionary<SteamVR_Input_Sources, (int Frame, bool Last, bool Now)> Seen = new();
+
+        // A reset world starts its frames at 0 again, so the reads of the last one are forgotten.
+        public SteamVR_Action_Boolean() => StandIn.Loop.Resetting += Seen.Clear;
 
         private (bool Last, bool Now) Read(SteamVR_Input_Sources S)
         {
@@ -109,6 +114,7 @@ namespace Valve.VR
 
         public void UpdateValueWithoutEvents()
         {
+            if (SteamVR_Input.Fault != null) throw SteamVR_Input.Fault;
             var C = Hands(Hand).FirstOrDefault()?.Curls;
             if (C != null) fingerCurls = (float[])C.Clone();
         }

@@ -4,6 +4,10 @@ using System.Linq;
 using BepInEx;
 using Example;
 using Plugin.Prefs;
+using Plugin.Systems.Feedback;
+using Plugin.Systems.Input;
+using Plugin.Systems.VRCamera;
+using Plugin.Systems.VRCamera.Patches;
 using StandIn;
 using Xunit;
 
@@ -21,7 +25,12 @@ public abstract class Scene : IDisposable
 
     protected Scene()
     {
+        // Statics that outlive a world: pulses queued and stamps taken on the last world's clock.
+        Haptics.StopAll();
         Loop.Reset();
+        InputVars.TurnOffset = 0f;
+        CameraConverterP.InstantFrame = -1;
+        ComfortVignette.TestAmount = null;
         BepInEx.Logging.Logger.Clear();
         WindowsInput.InputSimulator.Clear();
         Paths.ConfigPath = Directory.CreateTempSubdirectory("vrplugin-test").FullName;

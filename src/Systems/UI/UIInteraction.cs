@@ -37,29 +37,29 @@ namespace Plugin.Systems.UI
             if (Hand == null) return;
             Vector3 From = Hand.transform.position, Dir = Hand.transform.forward;
 
-            // The nearest canvas the ray meets inside its rect.
-            Canvas Hit = null;
-            float Nearest = float.PositiveInfinity;
+            // The nearest canvas rect or button the ray meets: a button counts past its canvas's rect
+            // (rays are not clipped to the canvas), and on any canvas, so one without buttons in the
+            // same place (the crosshair's) does not hide it. Of buttons within 1 mm of each other,
+            // the last is the one drawn on top.
+            Button Under = null;
+            float Nearest = float.PositiveInfinity, Pressed = float.PositiveInfinity;
             foreach (Canvas C in Canvases)
             {
                 if (!C.isActiveAndEnabled || !Raycastable(C.transform)) continue;
-                if (HitRect((RectTransform)C.transform, From, Dir, out float T) && T < Nearest)
-                {
-                    Nearest = T;
-                    Hit = C;
-                }
+                if (HitRect((RectTransform)C.transform, From, Dir, out float T) && T < Nearest) Nearest = T;
+                foreach (Button B in C.GetComponentsInChildren<Button>())
+                    if (B.IsActive() && B.IsInteractable() && Raycastable(B.transform)
+                        && HitRect((RectTransform)B.transform, From, Dir, out T) && T < Pressed + 0.001f)
+                    {
+                        Pressed = Mathf.Min(Pressed, T);
+                        Under = B;
+                    }
             }
-            if (Hit == null) return;
+            Nearest = Mathf.Min(Nearest, Pressed);
+            if (float.IsPositiveInfinity(Nearest)) return;
             HasHit = true;
             HitPoint = From + Dir * Nearest;
-            if (!Press) return;
-
-            // The last button hit is the one drawn on top.
-            Button Under = null;
-            foreach (Button B in Hit.GetComponentsInChildren<Button>())
-                if (B.IsActive() && B.IsInteractable() && Raycastable(B.transform) && HitRect((RectTransform)B.transform, From, Dir, out _))
-                    Under = B;
-            if (Under == null) return;
+            if (!Press || Under == null) return;
             Vars.Log.LogInfo($"Pointer pressed \"{Under.name}\".");
             Under.onClick.Invoke();
         }
