@@ -82,7 +82,7 @@ namespace Example
 
         void Build()
         {
-            new GameObject("Managers", typeof(PrefsManager), typeof(RumbleManager), typeof(PlayerTracker))
+            new GameObject("Managers", typeof(PrefsManager), typeof(RumbleManager), typeof(PlayerTracker), typeof(InputManager))
                 .GetComponent<PrefsManager>().SetInt("hudType", 1);
             var Floor = Make("Floor", null, new Vector3(0f, -0.5f, 0f), typeof(BoxCollider));
             Floor.layer = 8;

@@ -50,6 +50,7 @@ public class VRPlugin : BaseUnityPlugin
     {
         AdaptiveTriggers.Shutdown();
         Haptics.StopAll();
+        SVRActionsManager.ReleaseAll();
         VirtualInput.ReleaseAll();
     }
 }

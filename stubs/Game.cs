@@ -448,6 +448,20 @@ public class OptionsManager : MonoSingleton<OptionsManager>
     public void UnPause() { paused = false; if (pauseMenu != null) pauseMenu.SetActive(false); }
 }
 
+/// <summary>The game's key bindings: each action's control in the Input System's path form, the
+/// game's defaults until the player (or a host or test) rebinds one in Bindings.</summary>
+public class InputManager : MonoSingleton<InputManager>
+{
+    public readonly Dictionary<string, string> Bindings = new()
+    {
+        ["Shoot"] = "<Mouse>/leftButton", ["AltShoot"] = "<Mouse>/rightButton", ["Jump"] = "<Keyboard>/space",
+        ["Dash"] = "<Keyboard>/leftShift", ["Slide"] = "<Keyboard>/leftCtrl", ["Punch"] = "<Keyboard>/f",
+        ["SwapArm"] = "<Keyboard>/g", ["Whiplash"] = "<Keyboard>/r", ["SwapVariation"] = "<Keyboard>/e",
+        ["Pause"] = "<Keyboard>/escape", ["MoveForward"] = "<Keyboard>/w", ["MoveLeft"] = "<Keyboard>/a",
+        ["MoveBackward"] = "<Keyboard>/s", ["MoveRight"] = "<Keyboard>/d",
+    };
+}
+
 /// <summary>The game's saved preferences, kept in memory.</summary>
 public class PrefsManager : MonoSingleton<PrefsManager>
 {

@@ -45,7 +45,7 @@ public class InputTests : Scene, IDisposable
         return Asset;
     }
 
-    [Fact] // Job 1: buttons reach the virtual keyboard and mouse (also unfocused); quit lets go.
+    [Fact] // Job 1: buttons reach the keys the game binds on the virtual keyboard and mouse (also unfocused); quit lets go.
     public void ButtonsReachGameInput()
     {
         Started();
@@ -60,12 +60,21 @@ public class InputTests : Scene, IDisposable
         Assert.False(Down(Key.Space));
         Assert.False(Mouse.current.leftButton.isPressed);
         Assert.True(Down(Key.LeftShift));
+        // A rebind in the game is followed from the next press on.
+        InputManager.Instance.Bindings["Jump"] = "<Keyboard>/j";
+        Hold("Jump", true);
+        Run();
+        Assert.True(Down(Key.J));
+        Assert.False(Down(Key.Space));
+        Hold("Jump", false);
+        Run();
+        Assert.False(Down(Key.J));
         Loop.Quit();
         Assert.False(Down(Key.LeftShift));
         Assert.Empty(InputSimulator.KeyLog);
     }
 
-    [Fact] // Unmapped key warns once; other devices left to the system; Windows key sender while not ready; move stick keys.
+    [Fact] // Unmapped key warns once; other devices left to the system; Windows key sender while not ready, let go at quit; move stick keys.
     public void KeySenderFallbackAndUnmappedKey()
     {
         Started();
@@ -86,6 +95,14 @@ public class InputTests : Scene, IDisposable
         Run();
         Assert.Empty(InputSimulator.HeldKeys);
         Assert.Empty(InputSimulator.HeldButtons);
+        // A bound key with no code warns once and presses nothing; quit lets go of the sender's keys.
+        InputManager.Instance.Bindings["Punch"] = "<Keyboard>/numpadEnter";
+        Hold("Dash", true);
+        foreach (var On in new[] { true, false, true }) { Hold("Punch", On); Run(); }
+        Assert.Equal(new[] { VirtualKeyCode.LSHIFT }, InputSimulator.HeldKeys);
+        Assert.Single(BepInEx.Logging.Logger.Lines, L => L.Contains("numpadEnter"));
+        Loop.Quit();
+        Assert.Empty(InputSimulator.HeldKeys);
     }
 
     [Fact] // Job 2: one push of the turn stick turns the eyes by SnapAngles.
