@@ -87,6 +87,7 @@ public class ArmsTests : Scene
         Headset.Left.Position = Vector3.zero;
         Run();
         Near(At, Vars.DominantHand.transform.position);
+        Near(new(-0.3f, 1f, 0.5f), MonoSingleton<VRControllerLocations>.Instance.leftPos);
     }
 
     [Fact]
@@ -114,13 +115,14 @@ public class ArmsTests : Scene
     public void HookSwordAndBonelessArms()
     {
         Started();
-        var Sword = Model("Sword").AddComponent<VRArmController>();
+        var SwordArm = Model("Sword", typeof(Punch));
         var Bare = new GameObject("Bare").AddComponent<VRArmController>();
         var Hook = W.Whiplash.GetComponent<VRArmController>();
         var Fist = W.Feedbacker.GetComponent<VRArmController>();
         Hook.OffsetRot = Fist.OffsetRot = new(0f, 0f, 20f);
         Headset.Left.Rotation = Quaternion.Euler(0f, 0f, 40f);
         Run(3);
+        var Sword = SwordArm.GetComponent<VRArmController>();
         Same(Vars.NonDominantHand.transform.rotation * Quaternion.Euler(0f, 90f, 0f), Sword.Arm.Hand.Root.rotation);
         Same(Quaternion.identity, Hook.Arm.Forearm.localRotation);
         Same(Quaternion.Euler(0f, 0f, 20f), Fist.Arm.Forearm.localRotation);

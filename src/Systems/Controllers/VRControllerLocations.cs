@@ -11,7 +11,8 @@ internal class VRControllerLocations : MonoSingleton<VRControllerLocations>
 	private void Update()
 	{
 		var Pose = SteamVR_Actions._default.Pose;
-		leftPos = Pose.GetLocalPosition(SteamVR_Input_Sources.LeftHand);
-		rightPos = Pose.GetLocalPosition(SteamVR_Input_Sources.RightHand);
+		// A controller out of tracking stays at its last valid position.
+		if (Pose.GetPoseIsValid(SteamVR_Input_Sources.LeftHand)) leftPos = Pose.GetLocalPosition(SteamVR_Input_Sources.LeftHand);
+		if (Pose.GetPoseIsValid(SteamVR_Input_Sources.RightHand)) rightPos = Pose.GetLocalPosition(SteamVR_Input_Sources.RightHand);
 	}
 }

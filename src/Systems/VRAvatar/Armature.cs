@@ -45,11 +45,13 @@ namespace Plugin.Systems.VRAvatar
                 A.Hand.Root = Find(Model, "Hand");
                 if (A.Root == null || A.Forearm == null || A.Hand.Root == null) return null;
 
+                // A model whose name says "Sword" is a sword whatever arm carries it.
                 Punch P = Model.GetComponent<Punch>();
-                if (P != null) A.Type = P.type == FistType.Heavy ? ArmType.Knuckleblaster : ArmType.Feedbacker;
+                if (Model.name.Contains("Sword")) A.Type = ArmType.Sword;
+                else if (P != null) A.Type = P.type == FistType.Heavy ? ArmType.Knuckleblaster : ArmType.Feedbacker;
                 else if (Model.GetComponent<HookArm>() != null) A.Type = ArmType.Whiplash;
                 else if (Model.GetComponent<Sandbox.Arm.SandboxArm>() != null) A.Type = ArmType.Sandbox;
-                else A.Type = Model.name.Contains("Sword") ? ArmType.Sword : ArmType.Weapon;
+                else A.Type = ArmType.Weapon;
                 return A;
             }
 
