@@ -103,6 +103,8 @@ public class UiTests : Scene
         Started();
         W.Pause(true);
         Run();
+        // The left-handed switch waits for the restart: the right trigger still presses where the right hand points.
+        Assert.Equal("LEFT HANDED: ON (RESTART)", Press("LEFT HANDED"));
         Aim(W.Resume);
         Assert.False(W.Options.paused);
         Assert.True(UIInteraction.HasHit);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Plugin.Systems.Controllers;
 using UnityEngine;
 using UnityEngine.UI;
 using Valve.VR;
@@ -19,8 +20,9 @@ namespace Plugin.Systems.UI
         public static bool HasHit { get; private set; }
         public static Vector3 HitPoint { get; private set; }
 
-        private static SteamVR_Input_Sources Dominant => Vars.Config.Controllers.LeftHanded
-            ? SteamVR_Input_Sources.LeftHand : SteamVR_Input_Sources.RightHand;
+        // The hands as the rig has them: the left-handed row changes them only at the restart it asks for.
+        private static SteamVR_Input_Sources Dominant => Vars.DHC != null ? Vars.DHC.GetComponent<VRControllersSystem>().source
+            : Vars.Config.Controllers.LeftHanded ? SteamVR_Input_Sources.LeftHand : SteamVR_Input_Sources.RightHand;
         private static SteamVR_Input_Sources Other => Dominant == SteamVR_Input_Sources.LeftHand
             ? SteamVR_Input_Sources.RightHand : SteamVR_Input_Sources.LeftHand;
 
