@@ -7,7 +7,9 @@ using System.Threading;
 using Plugin.Systems.Controllers;
 using Plugin.Systems.Feedback;
 using Plugin.Systems.VRCamera;
+using Plugin.Systems.VRCamera.Patches;
 using StandIn;
+using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -237,6 +239,33 @@ public class FeedbackTests : Scene
             Psvr2Server.SetGaze(0, Vector3.forward, Valid: false);
             Thread.Sleep(250);
             Assert.False(Psvr2Toolkit.TryGetGaze(0.1f, out _));
+        }
+        finally { Done(); }
+    }
+
+    // Issue 15: with ParryAim "Eyes" a parry heads along the gaze turned by the left eye, path and label follow; otherwise the game's aim stays.
+    [Fact]
+    public void ParryAimedByTheEyes()
+    {
+        try
+        {
+            var Gaze = Quaternion.Euler(0f, 20f, 0f) * Vector3.forward;
+            Psvr2Server.SetGaze(0, Gaze);
+            Psvr2Server.SetGaze(1, Gaze);
+            Toolkit();
+            var Label = UnityEngine.Object.FindObjectOfType<StreamerOverlay>().GetComponentsInChildren<TMP_Text>(true).First(T => T.transform.parent.name == "Parry");
+            foreach (var Aim in new[] { "Eyes", "Off" })
+            {
+                Vars.Config.MBP.ParryAim = Aim;
+                Assert.True(Until(() => Psvr2Toolkit.TryGetGaze(0.1f, out _)));
+                var P = Shot(Vector3.forward * 5f, Vector3.zero);
+                W.Feedbacker.ParryProjectile(P);
+                var Want = Aim == "Eyes" ? CameraConverterP.leftEye.transform.rotation * Gaze : W.Camera.transform.forward;
+                Assert.InRange(Vector3.Angle(Want, P.transform.forward), 0f, 0.01f);
+                Assert.InRange(Vector3.Angle(Want, StreamerOverlay.LastParryTo - StreamerOverlay.LastParryFrom), 0f, 0.01f);
+                Run();
+                Assert.Equal(Aim == "Eyes", Label.enabled && Label.text == "EYE-AIMED PARRY");
+            }
         }
         finally { Done(); }
     }

@@ -184,10 +184,10 @@ public class StreamerTests : Scene
         var W = Started();
         var Label = Part<TMP_Text>("Text", "Parry");
         var Warn = Part<TMP_Text>("Text", "Warning");
+        Parry(W);
         StreamerOverlay.LastParryByEyes = true;
         try
         {
-            Parry(W);
             StreamerOverlay.LastWarningTime = Time.unscaledTime;
             Run(14);
             Assert.Equal("EYE-AIMED PARRY", Label.text);
