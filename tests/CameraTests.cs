@@ -137,10 +137,12 @@ public class CameraTests : Scene
         Started();
         Gate(new Vector3(0f, 1.5f, 0.2f), new Vector3(10f, 1.5f, 0f));
         Headset.Position += new Vector3(0f, 0f, 0.4f);
-        Run();
+        // 60 frames: the streamer view's smoothing has settled.
+        Run(60);
         Assert.True(CameraConverterP.EyesThroughPortals);
         Near(new Vector3(10.2f, 1.5f, 0.032f), L.position);
         Same(Quaternion.Euler(0f, 90f, 0f), L.rotation);
+        Near((L.position + R.position) / 2f, StreamerView.WorldCamera.transform.position);
         var T = new GameObject("Streamer").transform;
         T.position = new Vector3(0f, 1.5f, 0.5f);
         CameraConverterP.MoveFromPlayerThroughPortals(T);
@@ -164,6 +166,8 @@ public class CameraTests : Scene
         Near(C.TransformPoint(new Vector3(0f, 0f, 0.032f)), L.position);
         Near(C.TransformPoint(new Vector3(0f, 0f, -0.032f)), R.position);
         Same(C.rotation * Headset.Rotation, R.rotation);
+        Near((L.position + R.position) / 2f, Vars.UICamera.transform.position);
+        Same(R.rotation, Vars.UICamera.transform.rotation);
     }
 
     // Eye 0/1: that eye's lens projection, 2: a centred one. Sheared: m02 of P·shear is -P.m02.

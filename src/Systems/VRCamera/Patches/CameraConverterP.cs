@@ -9,7 +9,9 @@ namespace Plugin.Systems.VRCamera.Patches;
 /// <summary>
 /// Turns the game's camera into the headset's two eyes. They are made when the camera starts and
 /// placed every frame at the rig origin (the camera's parent) plus <see cref="TrackingToWorld"/>
-/// times the tracked eye poses, after the re-centre; through a portal when the head is across one.
+/// times the tracked eye poses, after the re-centre. When the head is across a portal they go through
+/// it just before rendering, so every LateUpdate (StreamerView's too) still reads them on the player's
+/// side.
 /// </summary>
 [HarmonyPatch]
 internal static class CameraConverterP
@@ -27,7 +29,7 @@ internal static class CameraConverterP
     public static int InstantFrame = -1;
     /// <summary>The frame a portal travel is under way in, -1 otherwise.</summary>
     public static int TravelFrame = -1;
-    /// <summary>The eyes were last placed through a portal.</summary>
+    /// <summary>The head was across a portal when the eyes were last placed: they render through it.</summary>
     public static bool EyesThroughPortals;
     /// <summary>The head's world rotation carried through the portal the player travels through;
     /// null when no travel is pending.</summary>
@@ -92,6 +94,8 @@ internal static class CameraConverterP
         UIEye.cullingMask = 1 << UILayer;
         UIEye.clearFlags = CameraClearFlags.Depth;
         UIEye.depth = Game.depth + 1;
+        Application.onBeforeRender -= BeforeRender;
+        Application.onBeforeRender += BeforeRender;
         // The game's camera stays for the game's own use but no longer draws.
         Game.stereoTargetEye = StereoTargetEyeMask.None;
         Game.enabled = false;
@@ -122,7 +126,7 @@ internal static class CameraConverterP
             HandleRotationsAndPositions(__instance);
     }
 
-    /// <summary>Places both eyes and the UI camera from the tracked head and stamps EyesPlacedFrame.</summary>
+    /// <summary>Places both eyes from the tracked head and stamps EyesPlacedFrame.</summary>
     public static void HandleRotationsAndPositions(CameraController CC)
     {
         var Rig = CC.transform.parent;
@@ -143,7 +147,6 @@ internal static class CameraConverterP
 
         Place(leftEye.transform, Rig, XRNode.LeftEye);
         Place(rightEye.transform, Rig, XRNode.RightEye);
-        if (UIEye != null) Place(UIEye.transform, Rig, XRNode.Head);
         EyesPlacedFrame = Time.frameCount;
     }
 
@@ -152,7 +155,21 @@ internal static class CameraConverterP
         if (Eye.parent != Rig) Eye.SetParent(Rig, false);
         Eye.SetPositionAndRotation(TrackedToWorld(Rig, InputTracking.GetLocalPosition(Node)),
             TrackingToWorld() * InputTracking.GetLocalRotation(Node));
-        MoveFromPlayerThroughPortals(Eye);
+    }
+
+    /// <summary>
+    /// After every LateUpdate, in first person and platformer mode alike: the UI camera takes the
+    /// head between the eyes, on the player's side where the menus were placed in front of them,
+    /// and the eyes go through the portal the head is across.
+    /// </summary>
+    private static void BeforeRender()
+    {
+        if (leftEye == null || rightEye == null || EyesPlacedFrame != Time.frameCount) return;
+        Transform L = leftEye.transform, R = rightEye.transform;
+        if (UIEye != null) UIEye.transform.SetPositionAndRotation((L.position + R.position) * 0.5f, Quaternion.Slerp(L.rotation, R.rotation, 0.5f));
+        if (!EyesThroughPortals) return;
+        MoveFromPlayerThroughPortals(L);
+        MoveFromPlayerThroughPortals(R);
     }
 
     private static bool Crosses(Portal P, Vector3 From, Vector3 To)
@@ -164,7 +181,7 @@ internal static class CameraConverterP
         return Mathf.Abs(Vector3.Dot(Hit, Enter.right)) <= P.size.x * 0.5f && Mathf.Abs(Vector3.Dot(Hit, Enter.up)) <= P.size.y * 0.5f;
     }
 
-    /// <summary>Moves T through the portal the eyes were last placed through, if any.</summary>
+    /// <summary>Moves T through the portal the head was across when the eyes were last placed, if any.</summary>
     public static void MoveFromPlayerThroughPortals(Transform T)
     {
         if (Across == null) return;
