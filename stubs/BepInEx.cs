@@ -48,7 +48,7 @@ namespace BepInEx
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { None = 0, Error = 2, Warning = 4, Info = 16 }
 
     /// <summary>A named log source. Every line goes to Logger's shared record.</summary>
     public class ManualLogSource
@@ -56,23 +56,19 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public ManualLogSource(string SourceName) => this.SourceName = SourceName;
         public void Log(LogLevel Level, object Data) => Logger.Write(this, Level, Data);
-        public void LogFatal(object Data) => Log(LogLevel.Fatal, Data);
         public void LogError(object Data) => Log(LogLevel.Error, Data);
         public void LogWarning(object Data) => Log(LogLevel.Warning, Data);
-        public void LogMessage(object Data) => Log(LogLevel.Message, Data);
         public void LogInfo(object Data) => Log(LogLevel.Info, Data);
-        public void LogDebug(object Data) => Log(LogLevel.Debug, Data);
     }
 
     /// <summary>
     /// The loader's log hub. Host knobs: Lines (every line so far, e.g. "[Info] text"; thread-safe copy),
-    /// Logged (raised per line with its source), Echo (also write each line to the console), Clear().
+    /// Echo (also write each line to the console), Clear().
     /// </summary>
     public static class Logger
     {
         private static readonly List<string> All = new();
         public static bool Echo;
-        public static event Action<ManualLogSource, LogLevel, string> Logged;
 
         public static ManualLogSource CreateLogSource(string Name) => new(Name);
 
@@ -85,7 +81,6 @@ namespace BepInEx.Logging
             var Line = "[" + Level + "] " + Text;
             lock (All) All.Add(Line);
             if (Echo) Console.WriteLine("[" + Level + ":" + Source.SourceName + "] " + Text);
-            Logged?.Invoke(Source, Level, Text);
         }
     }
 }

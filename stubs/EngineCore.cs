@@ -11,7 +11,6 @@ namespace UnityEngine;
 
 public class UnityException : Exception { public UnityException(string m) : base(m) { } }
 public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
-public enum Space { World, Self }
 [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public int order { get; } public DefaultExecutionOrder(int order) => this.order = order; }
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public Type m_Type0; public RequireComponent(Type t) => m_Type0 = t; }
 
@@ -27,9 +26,6 @@ public class Object
     public HideFlags hideFlags { get; set; }
     public string name { get => this is Component c && c.go != null ? c.go.N : N; set { if (this is Component c && c.go != null) c.go.N = value; else N = value; } }
     public int GetInstanceID() => Id;
-    public override string ToString() => $"{name} ({GetType().FullName})";
-    public override int GetHashCode() => Id;
-    public override bool Equals(object o) => o is Object x ? this == x : o is null && !Alive(this);
     static bool Alive(Object o) => o is not null && !o.Dead;
     public static bool operator ==(Object a, Object b) => a is null ? !Alive(b) : b is null ? !Alive(a) : ReferenceEquals(a, b);
     public static bool operator !=(Object a, Object b) => !(a == b);
@@ -37,8 +33,6 @@ public class Object
     /// <summary>Destroyed at the end of the frame (after t seconds of game time).</summary>
     public static void Destroy(Object o, float t = 0f) { if (Alive(o)) Loop.DestroyLater(o, Time.time + t); }
     public static void DestroyImmediate(Object o) { if (Alive(o)) Loop.Kill(o); }
-    public static void DontDestroyOnLoad(Object o) { if ((o as GameObject ?? (o as Component)?.gameObject) is { } g) g.transform.root.gameObject.Keep = true; }
-    public static T Instantiate<T>(T original) where T : Object => (T)Loop.Clone(original, null, false, null);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays = false) where T : Object => (T)Loop.Clone(original, parent, worldPositionStays, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent = null) where T : Object => (T)Loop.Clone(original, parent, true, (position, rotation));
     public static T FindObjectOfType<T>() where T : Object => (T)Loop.Find(typeof(T), false).FirstOrDefault();
@@ -53,10 +47,7 @@ public class Component : Object
     internal GameObject go;
     public GameObject gameObject => go;
     public Transform transform => go?.transform;
-    public string tag { get => go.tag; set => go.tag = value; }
-    public bool CompareTag(string t) => go.tag == t;
     public T GetComponent<T>() => go.GetComponent<T>();
-    public Component GetComponent(Type t) => go.GetComponent(t);
     public T[] GetComponents<T>() => go.GetComponents<T>();
     public void GetComponents<T>(List<T> l) => go.GetComponents(l);
     public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
@@ -79,18 +70,15 @@ public class MonoBehaviour : Behaviour { internal int Seq; }
 public sealed class GameObject : Object
 {
     internal List<Component> Parts = new();
-    internal bool Self = true, Keep;
+    internal bool Self = true;
     internal Transform Tr;
     public GameObject(string name = "New Game Object") { N = name; Tr = new Transform { go = this }; Parts.Add(Tr); }
     public GameObject(string name, params Type[] components) : this(name) { foreach (var c in components) AddComponent(c); }
     public Transform transform => Tr;
-    public GameObject gameObject => this;
     public int layer { get; set; }
-    public string tag { get; set; } = "Untagged";
-    public Scene scene => Tr.root.go.Keep ? SceneManager.Kept : SceneManager.GetActiveScene();
+    public Scene scene => SceneManager.GetActiveScene();
     public bool activeSelf => Self;
     public bool activeInHierarchy => Self && (Tr.P == null || Tr.P.go.activeInHierarchy);
-    public bool CompareTag(string t) => tag == t;
     public void SetActive(bool v) { if (Self == v) return; var Was = activeInHierarchy; Self = v; if (Was != activeInHierarchy) Loop.Activate(this, !Was); }
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
     /// <summary>Adds a component (a Transform subtype replaces the Transform); a behaviour wakes at once when the object is active.</summary>
@@ -137,10 +125,6 @@ public class Transform : Component, IEnumerable
     public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.P) if (t == p) return true; return false; }
     /// <summary>A descendant by name or by path, e.g. "Arm/Hand".</summary>
     public Transform Find(string n) { var t = this; foreach (var s in n.Split('/')) if ((t = t.Kids.FirstOrDefault(k => k.name == s)) == null) return null; return t; }
-    public int GetSiblingIndex() => P == null ? 0 : P.Kids.IndexOf(this);
-    public void SetSiblingIndex(int i) { if (P == null) return; P.Kids.Remove(this); P.Kids.Insert(Math.Clamp(i, 0, P.Kids.Count), this); }
-    public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-    public void SetParent(Transform p) => SetParent(p, true);
     /// <summary>Moves under p; with worldPositionStays the world pose and scale stay, else the local ones.</summary>
     public void SetParent(Transform p, bool worldPositionStays)
     {
@@ -163,21 +147,14 @@ public class Transform : Component, IEnumerable
     public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
     public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
     public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-    public Matrix4x4 localToWorldMatrix => P == null ? Matrix4x4.TRS(Lp, Lr, Ls) : P.localToWorldMatrix * Matrix4x4.TRS(Lp, Lr, Ls);
-    public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
     public void SetPositionAndRotation(Vector3 p, Quaternion r) { rotation = r; position = p; }
     public Vector3 TransformPoint(Vector3 p) { var q = Lp + Lr * Vector3.Scale(Ls, p); return P == null ? q : P.TransformPoint(q); }
     public Vector3 InverseTransformPoint(Vector3 p) { var q = Quaternion.Inverse(Lr) * ((P == null ? p : P.InverseTransformPoint(p)) - Lp); return new(q.x / Ls.x, q.y / Ls.y, q.z / Ls.z); }
     public Vector3 TransformVector(Vector3 v) { var q = Lr * Vector3.Scale(Ls, v); return P == null ? q : P.TransformVector(q); }
     public Vector3 InverseTransformVector(Vector3 v) { var q = Quaternion.Inverse(Lr) * (P == null ? v : P.InverseTransformVector(v)); return new(q.x / Ls.x, q.y / Ls.y, q.z / Ls.z); }
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-    public void LookAt(Transform t) => LookAt(t.position, Vector3.up);
     public void LookAt(Vector3 p) => LookAt(p, Vector3.up);
     public void LookAt(Vector3 p, Vector3 up) { var d = p - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, up); }
-    public void Rotate(Vector3 e, Space s = Space.Self) => Rotate(Quaternion.Euler(e), s);
-    public void Rotate(Vector3 axis, float angle, Space s = Space.Self) => Rotate(Quaternion.AngleAxis(angle, axis), s);
-    void Rotate(Quaternion q, Space s) { if (s == Space.Self) Lr = (Lr * q).normalized; else rotation = q * rotation; }
 }
 
 /// <summary>Frame time; StandIn.Loop.Frame advances it.</summary>
@@ -198,8 +175,6 @@ public static class Time
 public static class Debug
 {
     static void W(string t, object m) { lock (Loop.Log) Loop.Log.Add($"{t}: {m}"); }
-    public static void Log(object m) => W("Log", m);
-    public static void LogWarning(object m) => W("Warning", m);
     public static void LogError(object m) => W("Error", m);
     public static void LogException(Exception e) => W("Exception", e);
 }
@@ -209,9 +184,7 @@ public static class Application
 {
     public static int targetFrameRate { get; set; } = -1;
     public static bool isFocused { get; set; } = true;
-    public static bool isPlaying => true;
     public static string streamingAssetsPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Game_Data", "StreamingAssets");
-    public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Game_Persistent");
     public static event Action onBeforeRender, quitting;
     internal static void BeforeRender() => onBeforeRender?.Invoke();
     internal static void Quitting() => quitting?.Invoke();
@@ -228,14 +201,4 @@ public struct LayerMask
 /// <summary>A data object that lives outside the scene.</summary>
 public class ScriptableObject : Object { public static T CreateInstance<T>() where T : ScriptableObject, new() => new T(); }
 
-public enum KeyCode
-{
-    None = 0, Backspace = 8, Tab = 9, Return = 13, Pause = 19, Escape = 27, Space = 32, Quote = 39, Comma = 44, Minus, Period, Slash,
-    Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9, Semicolon = 59, Equals = 61,
-    LeftBracket = 91, Backslash, RightBracket, BackQuote = 96,
-    A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, Delete = 127,
-    UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
-    F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
-    Numlock = 300, CapsLock, ScrollLock, RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
-    Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
-}
+public enum KeyCode { None = 0, F9 = 290, F10 }

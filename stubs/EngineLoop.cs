@@ -127,7 +127,7 @@ public static class Loop
     }
     static GameObject Dup(GameObject g, Dictionary<Object, Object> Map)
     {
-        var n = (GameObject)g.Copy(); n.Parts = new(); n.Keep = false; Map[g] = n;
+        var n = (GameObject)g.Copy(); n.Parts = new(); Map[g] = n;
         foreach (var c in g.Parts.Where(c => !c.Dead))
         {
             var x = (Component)c.Copy(); x.go = n; n.Parts.Add(x); Map[c] = x;

@@ -1,5 +1,5 @@
 // Stand-in for the game engine's math types (UnityEngine): vectors, quaternion, 4x4 matrix, colors, Mathf,
-// Rect, Bounds, Ray. Left-handed, y up, z forward; Euler angles apply z, then x, then y, as the engine does.
+// Rect, Ray. Left-handed, y up, z forward; Euler angles apply z, then x, then y, as the engine does.
 using System;
 using System.Runtime.CompilerServices;
 
@@ -9,13 +9,9 @@ public struct Vector2
 {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
-    public float this[int i] { get => Mathf.At(ref x, i, 2); set => Mathf.At(ref x, i, 2) = value; }
     public static Vector2 zero => new(0, 0); public static Vector2 one => new(1, 1);
-    public static Vector2 up => new(0, 1); public static Vector2 down => new(0, -1); public static Vector2 left => new(-1, 0); public static Vector2 right => new(1, 0);
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
-    public Vector2 normalized { get { var m = magnitude; return m > 1e-5f ? this / m : zero; } }
-    public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
     public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * Mathf.Clamp01(t);
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
@@ -26,9 +22,7 @@ public struct Vector2
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-    public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
     public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-    public override string ToString() => $"({x:F2}, {y:F2})";
 }
 
 public struct Vector3
@@ -43,7 +37,6 @@ public struct Vector3
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
     public Vector3 normalized => Normalize(this);
-    public void Normalize() => this = Normalize(this);
     public static Vector3 Normalize(Vector3 v) { var m = v.magnitude; return m > 1e-5f ? v / m : zero; }
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
@@ -70,7 +63,6 @@ public struct Vector4
 {
     public float x, y, z, w;
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public static Vector4 zero => default;
     public float this[int i] { get => Mathf.At(ref x, i, 4); set => Mathf.At(ref x, i, 4) = value; }
     public static float Dot(Vector4 a, Vector4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
@@ -144,8 +136,6 @@ public struct Quaternion
         if (Dot(a, b) < 0) b = new(-b.x, -b.y, -b.z, -b.w);
         return Normalize(new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
     }
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Quaternion RotateTowards(Quaternion a, Quaternion b, float maxDeg) { var an = Angle(a, b); return an == 0 ? b : SlerpUnclamped(a, b, MathF.Min(1f, maxDeg / an)); }
     public override string ToString() => $"({x:F5}, {y:F5}, {z:F5}, {w:F5})";
 }
 
@@ -163,12 +153,7 @@ public struct Matrix4x4
     public void SetColumn(int c, Vector4 v) { for (int r = 0; r < 4; r++) this[r, c] = v[r]; }
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) { var m = new Matrix4x4(); for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[r, c] = Vector4.Dot(a.GetRow(r), b.GetColumn(c)); return m; }
     public static Vector4 operator *(Matrix4x4 a, Vector4 v) => new(Vector4.Dot(a.GetRow(0), v), Vector4.Dot(a.GetRow(1), v), Vector4.Dot(a.GetRow(2), v), Vector4.Dot(a.GetRow(3), v));
-    public static bool operator ==(Matrix4x4 a, Matrix4x4 b) { for (int i = 0; i < 16; i++) if (a[i] != b[i]) return false; return true; }
-    public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !(a == b);
-    public Vector3 MultiplyPoint(Vector3 p) { var v = this * new Vector4(p.x, p.y, p.z, 1); return new Vector3(v.x, v.y, v.z) / v.w; }
     public Vector3 MultiplyPoint3x4(Vector3 p) => (Vector3)(this * new Vector4(p.x, p.y, p.z, 1));
-    public Vector3 MultiplyVector(Vector3 p) => (Vector3)(this * (Vector4)p);
-    public static Matrix4x4 Translate(Vector3 t) => TRS(t, Quaternion.identity, Vector3.one);
     public static Matrix4x4 Scale(Vector3 s) => TRS(Vector3.zero, Quaternion.identity, s);
     public static Matrix4x4 TRS(Vector3 t, Quaternion q, Vector3 s) => new(q * Vector3.right * s.x, q * Vector3.up * s.y, q * Vector3.forward * s.z, new Vector4(t.x, t.y, t.z, 1));
     /// <summary>Gauss-Jordan inverse; zero when singular.</summary>
@@ -199,38 +184,29 @@ public struct Color
     public float r, g, b, a;
     public Color(float r, float g, float b, float a = 1) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public static Color white => new(1, 1, 1); public static Color black => new(0, 0, 0); public static Color clear => new(0, 0, 0, 0);
-    public static Color red => new(1, 0, 0); public static Color green => new(0, 1, 0);
-    public static Color Lerp(Color x, Color y, float t) => (Vector4)x * (1 - Mathf.Clamp01(t)) + (Vector4)y * Mathf.Clamp01(t);
-    public static Color operator *(Color c, float d) => (Vector4)c * d;
-    public static Color operator +(Color x, Color y) => (Vector4)x + (Vector4)y;
     public static bool operator ==(Color x, Color y) => (Vector4)x == (Vector4)y;
     public static bool operator !=(Color x, Color y) => !(x == y);
     public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
-    public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
-    public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
 }
 
 public struct Color32
 {
     public byte r, g, b, a;
     public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-    static byte B(float f) => (byte)MathF.Round(Mathf.Clamp01(f) * 255f);
-    public static implicit operator Color32(Color c) => new(B(c.r), B(c.g), B(c.b), B(c.a));
     public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-    public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
 }
 
 public static class Mathf
 {
     internal static ref float At(ref float f, int i, int n) { if ((uint)i >= n) throw new IndexOutOfRangeException(); return ref Unsafe.Add(ref f, i); }
-    public const float PI = MathF.PI, Deg2Rad = MathF.PI / 180f, Rad2Deg = 180f / MathF.PI, Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity, Epsilon = float.Epsilon;
-    public static float Sin(float f) => MathF.Sin(f); public static float Cos(float f) => MathF.Cos(f); public static float Tan(float f) => MathF.Tan(f);
+    public const float PI = MathF.PI, Deg2Rad = MathF.PI / 180f, Rad2Deg = 180f / MathF.PI;
+    public static float Sin(float f) => MathF.Sin(f); public static float Tan(float f) => MathF.Tan(f);
     public static float Asin(float f) => MathF.Asin(f); public static float Atan(float f) => MathF.Atan(f);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x); public static float Sqrt(float f) => MathF.Sqrt(f);
-    public static float Abs(float f) => MathF.Abs(f); public static int Abs(int i) => Math.Abs(i);
+    public static float Abs(float f) => MathF.Abs(f);
     public static float Min(float a, float b) => a < b ? a : b; public static float Max(float a, float b) => a > b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b; public static int Max(int a, int b) => a > b ? a : b;
-    public static float Pow(float f, float p) => MathF.Pow(f, p); public static float Exp(float p) => MathF.Exp(p); public static float Log(float f) => MathF.Log(f);
+    public static float Pow(float f, float p) => MathF.Pow(f, p); public static float Exp(float p) => MathF.Exp(p);
     public static float Round(float f) => MathF.Round(f);
     public static int RoundToInt(float f) => (int)MathF.Round(f); public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
     public static float Sign(float f) => f >= 0 ? 1 : -1;
@@ -253,19 +229,6 @@ public struct Rect
     public Vector2 size { get => new(width, height); set { width = value.x; height = value.y; } }
     public float xMin => MathF.Min(x, x + width); public float yMin => MathF.Min(y, y + height);
     public float xMax => MathF.Max(x, x + width); public float yMax => MathF.Max(y, y + height);
-    public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-    public static bool operator ==(Rect a, Rect b) => a.position == b.position && a.size == b.size;
-    public static bool operator !=(Rect a, Rect b) => !(a == b);
-    public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
-}
-
-public struct Bounds
-{
-    public Vector3 center, extents;
-    public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-    public Vector3 size { get => extents * 2; set => extents = value * 0.5f; }
-    public Vector3 min => center - extents; public Vector3 max => center + extents;
-    public bool Contains(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max) == p;
 }
 
 public struct Ray

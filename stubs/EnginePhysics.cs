@@ -1,5 +1,5 @@
-// Stand-in for the game engine's physics (UnityEngine): ray casts and sphere overlaps against sphere, box and
-// capsule colliders by layer mask, and rigid bodies as plain state.
+// Stand-in for the game engine's physics (UnityEngine): ray casts and sphere overlaps against sphere and box
+// colliders by layer mask, and rigid bodies as plain state.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,8 +14,6 @@ public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration
 public struct RaycastHit
 {
     public Vector3 point, normal; public float distance; public Collider collider;
-    public Transform transform => collider ? collider.transform : null;
-    public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
 }
 
 /// <summary>A shape that rays and overlaps hit.</summary>
@@ -64,41 +62,10 @@ public class BoxCollider : Collider
     public override Vector3 ClosestPoint(Vector3 p) { var l = transform.InverseTransformPoint(p) - center; var e = size / 2; return transform.TransformPoint(center + Vector3.Max(-e, Vector3.Min(e, l))); }
 }
 
-public class CapsuleCollider : Collider
-{
-    public Vector3 center; public float radius = 0.5f, height = 2f; public int direction = 1;
-    void Seg(out Vector3 a, out Vector3 b, out float r)
-    {
-        var s = transform.lossyScale; var ax = Vector3.zero; ax[direction] = 1;
-        r = radius * MathF.Max(MathF.Abs(s[(direction + 1) % 3]), MathF.Abs(s[(direction + 2) % 3]));
-        var h = MathF.Max(0, height * MathF.Abs(s[direction]) / 2 - r); var c = transform.TransformPoint(center); var w = transform.TransformDirection(ax);
-        a = c - w * h; b = c + w * h;
-    }
-    internal override float Enter(Ray r, out Vector3 n)
-    {
-        Seg(out var a, out var b, out var rad); n = default;
-        Vector3 ba = b - a, oa = r.origin - a, d = r.direction; float baba = Vector3.Dot(ba, ba), bard = Vector3.Dot(ba, d), baoa = Vector3.Dot(ba, oa);
-        float k2 = baba - bard * bard, k1 = baba * Vector3.Dot(oa, d) - baoa * bard, k0 = baba * oa.sqrMagnitude - baoa * baoa - rad * rad * baba, h = k1 * k1 - k2 * k0;
-        if (k2 > 1e-9f && h >= 0)
-        {
-            var t = (-k1 - MathF.Sqrt(h)) / k2; var y = baoa + t * bard;
-            if (t >= 0 && y > 0 && y < baba) { var p = r.GetPoint(t); n = (p - (a + ba * (y / baba))).normalized; return t; }
-        }
-        float t1 = Sphere(r, a, rad, out var n1), t2 = Sphere(r, b, rad, out var n2);
-        if (float.IsNaN(t2) || t1 <= t2) { n = n1; return t1; }
-        n = n2; return t2;
-    }
-    public override Vector3 ClosestPoint(Vector3 p)
-    {
-        Seg(out var a, out var b, out var r); var ba = b - a; var t = ba.sqrMagnitude < 1e-12f ? 0 : Mathf.Clamp01(Vector3.Dot(p - a, ba) / ba.sqrMagnitude);
-        var c = a + ba * t; var d = p - c; return d.magnitude <= r ? p : c + d.normalized * r;
-    }
-}
-
 /// <summary>A physics body as plain state: forces change its velocity, nothing integrates it.</summary>
 public class Rigidbody : Component
 {
-    public Vector3 velocity, angularVelocity; public float mass = 1; public bool isKinematic, useGravity = true;
+    public Vector3 velocity; public float mass = 1; public bool isKinematic;
     public void AddForce(Vector3 f, ForceMode m = ForceMode.Force)
     {
         if (!isKinematic) velocity += m switch { ForceMode.Force => f * Time.fixedDeltaTime / mass, ForceMode.Acceleration => f * Time.fixedDeltaTime, ForceMode.Impulse => f / mass, _ => f };
@@ -115,7 +82,6 @@ public static class Physics
     public static RaycastHit[] RaycastAll(Ray r, float maxDistance = Far, int layerMask = DefaultRaycastLayers, Q q = 0) => Live(layerMask, q).Select(c => c.Raycast(r, out var h, maxDistance) ? h : default).Where(h => h.collider).ToArray();
     public static bool Raycast(Ray r, out RaycastHit hit, float maxDistance = Far, int layerMask = DefaultRaycastLayers, Q q = 0) { var a = RaycastAll(r, maxDistance, layerMask, q); hit = a.OrderBy(h => h.distance).FirstOrDefault(); return a.Length > 0; }
     public static bool Raycast(Vector3 o, Vector3 d, out RaycastHit hit, float maxDistance = Far, int layerMask = DefaultRaycastLayers, Q q = 0) => Raycast(new Ray(o, d), out hit, maxDistance, layerMask, q);
-    public static bool Raycast(Vector3 o, Vector3 d, float maxDistance = Far, int layerMask = DefaultRaycastLayers, Q q = 0) => Raycast(new Ray(o, d), out _, maxDistance, layerMask, q);
     public static int OverlapSphereNonAlloc(Vector3 p, float radius, Collider[] results, int layerMask = AllLayers, Q q = 0)
     {
         var a = Live(layerMask, q).Where(c => (c.ClosestPoint(p) - p).sqrMagnitude <= radius * radius).Take(results.Length).ToArray(); a.CopyTo(results, 0); return a.Length;

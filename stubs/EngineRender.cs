@@ -16,7 +16,6 @@ public enum StereoTargetEyeMask { None, Left, Right, Both }
 public class Camera : Behaviour
 {
     public enum StereoscopicEye { Left, Right }
-    public static Camera main => allCameras.FirstOrDefault(c => c.CompareTag("MainCamera"));
     public static Camera[] allCameras => Loop.Find(typeof(Camera), false).Cast<Camera>().Where(c => c.enabled).ToArray();
     public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, depth;
     public int cullingMask = -1;
@@ -35,14 +34,12 @@ public class Camera : Behaviour
     public int pixelHeight => (int)((targetTexture ? targetTexture.height : Screen.height) * rect.height);
     public bool stereoEnabled => XRSettings.enabled && stereoTargetEye != StereoTargetEyeMask.None && targetTexture == null;
     public Matrix4x4 projectionMatrix { get => Proj ?? Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane); set => Proj = value; }
-    public void ResetProjectionMatrix() => Proj = null;
     /// <summary>World to camera space: the camera looks down -z (OpenGL convention); scale is left out.</summary>
     public Matrix4x4 worldToCameraMatrix
     {
         get => View ?? Matrix4x4.Scale(new Vector3(1, 1, -1)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
         set => View = value;
     }
-    public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
     public void ResetWorldToCameraMatrix() => View = null;
     /// <summary>The eye's projection: the one set for it, else the headset lens's (the outer side wider) while stereo, else the camera's.</summary>
     public Matrix4x4 GetStereoProjectionMatrix(StereoscopicEye e)
@@ -52,34 +49,11 @@ public class Camera : Behaviour
         float n = nearClipPlane, l = e == StereoscopicEye.Left ? Lens.Outer : Lens.Inner, r = e == StereoscopicEye.Left ? Lens.Inner : Lens.Outer;
         return Matrix4x4.Frustum(-l * n, r * n, -Lens.Down * n, Lens.Up * n, n, farClipPlane);
     }
-    public void SetStereoProjectionMatrix(StereoscopicEye e, Matrix4x4 m) => StereoProj[(int)e] = m;
-    public void ResetStereoProjectionMatrices() => StereoProj[0] = StereoProj[1] = null;
     /// <summary>Viewport x, y (0..1) and the depth in front of the camera plane.</summary>
     public Vector3 WorldToViewportPoint(Vector3 p)
     {
         var v = worldToCameraMatrix.MultiplyPoint3x4(p); var c = projectionMatrix * new Vector4(v.x, v.y, v.z, 1);
         return new(c.x / c.w * 0.5f + 0.5f, c.y / c.w * 0.5f + 0.5f, -v.z);
-    }
-    public Vector3 WorldToScreenPoint(Vector3 p) { var v = WorldToViewportPoint(p); return new(v.x * pixelWidth, v.y * pixelHeight, v.z); }
-    /// <summary>The point at viewport (x, y) lying z in front of the camera plane.</summary>
-    public Vector3 ViewportToWorldPoint(Vector3 v)
-    {
-        var n = projectionMatrix.inverse.MultiplyPoint(new Vector3(v.x * 2 - 1, v.y * 2 - 1, -1));
-        return cameraToWorldMatrix.MultiplyPoint3x4(n * (v.z / -n.z));
-    }
-    /// <summary>A ray from the near plane through viewport (x, y).</summary>
-    public Ray ViewportPointToRay(Vector3 v)
-    {
-        var a = ViewportToWorldPoint(new Vector3(v.x, v.y, nearClipPlane));
-        return new Ray(a, ViewportToWorldPoint(new Vector3(v.x, v.y, nearClipPlane + 1)) - a);
-    }
-    public Ray ScreenPointToRay(Vector3 s) => ViewportPointToRay(new Vector3(s.x / pixelWidth, s.y / pixelHeight));
-    /// <summary>Takes the other camera's settings, pose and layer, as the engine does.</summary>
-    public void CopyFrom(Camera o)
-    {
-        fieldOfView = o.fieldOfView; nearClipPlane = o.nearClipPlane; farClipPlane = o.farClipPlane; depth = o.depth; cullingMask = o.cullingMask; useOcclusionCulling = o.useOcclusionCulling;
-        clearFlags = o.clearFlags; backgroundColor = o.backgroundColor; targetTexture = o.targetTexture; stereoTargetEye = o.stereoTargetEye; rect = o.rect; Aspect = o.Aspect; Proj = o.Proj; View = o.View;
-        transform.SetPositionAndRotation(o.transform.position, o.transform.rotation); gameObject.layer = o.gameObject.layer;
     }
     public delegate void CameraCallback(Camera cam);
     /// <summary>Called as any camera starts to draw.</summary>
@@ -117,8 +91,7 @@ public class Renderer : Component
     public Material material { get => materials.FirstOrDefault(); set { Shared = new[] { value }; Own = true; } }
 }
 public class MeshRenderer : Renderer { }
-public class SkinnedMeshRenderer : Renderer { }
-public class MeshFilter : Component { public Mesh mesh, sharedMesh; }
+public class MeshFilter : Component { public Mesh sharedMesh; }
 public class Mesh : Object { public Vector3[] vertices; public int[] triangles; public Vector2[] uv; public Color32[] colors32; public void RecalculateBounds() { } }
 
 /// <summary>A line through points, drawn nothing; its points and look are plain state.</summary>
@@ -141,11 +114,7 @@ public class Shader : Object
     static readonly Dictionary<int, object> Globals = new();
     public static Shader Find(string name) => new() { N = name };
     public static int PropertyToID(string name) { lock (Ids) { var i = Ids.IndexOf(name); if (i < 0) { Ids.Add(name); i = Ids.Count - 1; } return i; } }
-    public static void SetGlobalFloat(string n, float v) => Globals[PropertyToID(n)] = v;
     public static void SetGlobalFloat(int id, float v) => Globals[id] = v;
-    public static float GetGlobalFloat(int id) => Globals.TryGetValue(id, out var v) && v is float f ? f : 0;
-    public static float GetGlobalFloat(string n) => GetGlobalFloat(PropertyToID(n));
-    public static void SetGlobalVector(string n, Vector4 v) => Globals[PropertyToID(n)] = v;
     internal static void Reset() => Globals.Clear();
 }
 
@@ -163,9 +132,7 @@ public class Material : Object
     public void SetColor(string n, Color c) => Props[Shader.PropertyToID(n)] = c;
     public Color GetColor(string n) => Get(n, Color.white);
     public void SetFloat(string n, float v) => Props[Shader.PropertyToID(n)] = v;
-    public float GetFloat(string n) => Get<float>(n);
     public void SetInt(string n, int v) => SetFloat(n, v);
-    public int GetInt(string n) => (int)GetFloat(n);
 }
 
 public enum TextureWrapMode { Repeat, Clamp }
@@ -177,11 +144,8 @@ public class Texture2D : Texture
 {
     readonly Color[] Px; bool Readable = true;
     Color[] R => Readable ? Px : throw new UnityException($"Texture '{name}' is not readable");
-    public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
     public Texture2D(int width, int height, TextureFormat format, bool mipChain) { base.width = width; base.height = height; Px = new Color[width * height]; }
-    public Color GetPixel(int x, int y) => R[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
     public void SetPixel(int x, int y, Color c) { if (R != null && x >= 0 && y >= 0 && x < width && y < height) Px[y * width + x] = c; }
-    public Color[] GetPixels() => (Color[])R.Clone();
     public void SetPixels(Color[] c) => Array.Copy(c, R, Math.Min(c.Length, Px.Length));
     public void SetPixels32(Color32[] c) => SetPixels(c.Select(p => (Color)p).ToArray());
     public void Apply() { }
@@ -199,7 +163,6 @@ public class RenderTexture : Texture
     public override int height { get => base.height; set { if (Made) throw new InvalidOperationException("RenderTexture is created"); base.height = value; } }
     public bool Create() => Made = true;
     public void Release() => Made = false;
-    public bool IsCreated() => Made && !Dead;
 }
 
 /// <summary>A rectangle of a texture, in pixels, with its pivot.</summary>
@@ -211,9 +174,9 @@ public class Sprite : Object
     public static Sprite Create(Texture2D t, Rect r, Vector2 pivot) => new() { texture = t, rect = r, pivot = new Vector2(pivot.x * r.width, pivot.y * r.height) };
 }
 
-public class Light : Behaviour { public float intensity = 1, range = 10; public Color color = Color.white; }
+public class Light : Behaviour { public float intensity = 1; }
 
-public struct AnimatorStateInfo { public int shortNameHash, fullPathHash; public float normalizedTime; }
+public struct AnimatorStateInfo { public int shortNameHash, fullPathHash; }
 
 /// <summary>An animation state machine as plain state: bool parameters by hash; the host sets State and InTransition.</summary>
 public class Animator : Behaviour
@@ -225,7 +188,6 @@ public class Animator : Behaviour
     public bool GetBool(string n) => GetBool(StringToHash(n));
     public bool GetBool(int id) => Bools.TryGetValue(id, out var v) && v;
     public void SetBool(string n, bool v) => Bools[StringToHash(n)] = v;
-    public void SetBool(int id, bool v) => Bools[id] = v;
     public bool IsInTransition(int layer) => InTransition;
     public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => State;
     public void Play(string n) => State = new AnimatorStateInfo { shortNameHash = StringToHash(n), fullPathHash = StringToHash(n) };

@@ -358,7 +358,7 @@ public class PlayerAnimations : MonoSingleton<PlayerAnimations>
 /// <summary>The game's rumble keys.</summary>
 public static class RumbleProperties
 {
-    public const string CoinToss = "rumble.coin_toss", Slide = "rumble.slide", Parry = "rumble.parry", GunFire = "rumble.gun.fire";
+    public const string CoinToss = "rumble.coin_toss", Parry = "rumble.parry";
 }
 
 /// <summary>Gamepad rumble: each key vibrates at its intensity for its time; currentIntensity is the strongest live one.</summary>
@@ -377,8 +377,6 @@ public class RumbleManager : MonoSingleton<RumbleManager>
         currentIntensity = Mathf.Max(currentIntensity, V.intensity);
         return V;
     }
-
-    public void StopVibration(string key) => pendingVibrations.Remove(key);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()
@@ -468,10 +466,6 @@ public class PrefsManager : MonoSingleton<PrefsManager>
     public readonly Dictionary<string, object> prefMap = new();
     public int GetInt(string key, int fallback = 0) => prefMap.TryGetValue(key, out var V) && V is int I ? I : fallback;
     public void SetInt(string key, int content) => prefMap[key] = content;
-    public bool GetBool(string key, bool fallback = false) => prefMap.TryGetValue(key, out var V) && V is bool B ? B : fallback;
-    public void SetBool(string key, bool content) => prefMap[key] = content;
-    public float GetFloat(string key, float fallback = 0f) => prefMap.TryGetValue(key, out var V) && V is float F ? F : fallback;
-    public void SetFloat(string key, float content) => prefMap[key] = content;
 }
 
 /// <summary>A checkpoint: respawning puts the player back on it, facing its way, with normal gravity.</summary>

@@ -178,7 +178,6 @@ namespace Sandbox.Arm
         [MethodImpl(MethodImplOptions.NoInlining)]
         void Awake() => manipulatedObject = null;
         public void Grab(Transform target) => manipulatedObject = new ManipulatedObject(target, transform);
-        public void Release() => manipulatedObject = null;
         void Update() => manipulatedObject?.Move(transform);
     }
 }

@@ -21,8 +21,6 @@ namespace UnityEngine.InputSystem
         CapsLock, NumLock, PrintScreen, ScrollLock, Pause, NumpadEnter, NumpadDivide, NumpadMultiply, NumpadPlus,
         NumpadMinus, NumpadPeriod, NumpadEquals, Numpad0, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6,
         Numpad7, Numpad8, Numpad9, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, OEM1, OEM2, OEM3, OEM4, OEM5,
-        LeftWindows = LeftMeta, LeftApple = LeftMeta, LeftCommand = LeftMeta, RightWindows = RightMeta,
-        RightApple = RightMeta, RightCommand = RightMeta, AltGr = RightAlt,
     }
 
     /// <summary>One named control on a device; names match case-insensitively, as control paths do.</summary>
@@ -31,8 +29,7 @@ namespace UnityEngine.InputSystem
         public string name { get; internal set; }
         public string displayName { get; internal set; }
         public InputDevice device { get; internal set; }
-        public string path => "/" + device?.name + (device == this ? "" : "/" + name);
-        public override string ToString() => GetType().Name + ":" + path;
+        public override string ToString() => GetType().Name + ":/" + device?.name + (device == this ? "" : "/" + name);
     }
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
@@ -47,7 +44,6 @@ namespace UnityEngine.InputSystem
         internal bool? Enabled, Background;
         public int deviceId { get; internal set; }
         public bool added { get; internal set; }
-        public IReadOnlyList<InputControl> allControls => Controls;
         public InputDevice() { device = this; }
 
         /// <summary>Asked of the device once (QueryEnabledStateCommand); a failed query counts as enabled.</summary>
@@ -119,18 +115,13 @@ namespace UnityEngine.InputSystem
             for (var K = Key.Space; K <= Key.OEM5; K++)
             {
                 // Control names as the real layout has them: "space", "leftShift", "a", "1" for Digit1, "numpad1".
-                // LeftMeta, RightMeta and RightAlt share their values with aliases, so they are named here.
-                var N = K == Key.LeftMeta ? "LeftMeta" : K == Key.RightMeta ? "RightMeta" : K == Key.RightAlt ? "RightAlt" : K.ToString();
+                var N = K.ToString();
                 N = K >= Key.Digit1 && K <= Key.Digit0 ? N.Substring(5) : K >= Key.OEM1 ? N : char.ToLowerInvariant(N[0]) + N.Substring(1);
                 Keys[(int)K] = Add(new KeyControl { keyCode = K }, N);
             }
         }
 
         public KeyControl this[Key key] => key > Key.None && key <= Key.OEM5 ? Keys[(int)key] : throw new ArgumentOutOfRangeException(nameof(key));
-        public IReadOnlyList<KeyControl> allKeys => Array.FindAll(Keys, K => K != null);
-        public KeyControl spaceKey => Keys[(int)Key.Space];
-        public KeyControl escapeKey => Keys[(int)Key.Escape];
-        public KeyControl enterKey => Keys[(int)Key.Enter];
         public override void MakeCurrent() => current = this;
         internal static void Forget(InputDevice D) { if (current == D) current = null; }
 
@@ -194,7 +185,6 @@ namespace UnityEngine.InputSystem
         static int NextId = 1;
 
         public static InputSettings settings { get; set; } = new();
-        public static IReadOnlyList<InputDevice> devices => Devices;
 
         public static event InputDeviceCommandDelegate onDeviceCommand
         {
@@ -263,25 +253,17 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem.Controls
 {
-    /// <summary>A float that remembers its value from before the frame it last changed in.</summary>
     public class AxisControl : InputControl<float>
     {
-        internal float Value, Before;
-        internal int Frame = -1;
+        internal float Value;
         public override float ReadValue() { InputSystem.Flush(false); return Value; }
-        internal void Set(float V, int At)
-        {
-            if (At != Frame) { Before = Value; Frame = At; }
-            Value = V;
-        }
+        internal void Set(float V, int At) => Value = V;
     }
 
     public class ButtonControl : AxisControl
     {
         public float pressPoint = 0.5f;
         public bool isPressed => ReadValue() >= pressPoint;
-        public bool wasPressedThisFrame => isPressed && Frame == Time.frameCount && Before < pressPoint;
-        public bool wasReleasedThisFrame => !isPressed && Frame == Time.frameCount && Before >= pressPoint;
     }
 
     public class KeyControl : ButtonControl
@@ -317,21 +299,15 @@ namespace UnityEngine.InputSystem.LowLevel
     public struct FourCC : IEquatable<FourCC>
     {
         int m_Code;
-        public FourCC(int i) { m_Code = i; }
         public FourCC(char a, char b = ' ', char c = ' ', char d = ' ') { m_Code = (a << 24) | (b << 16) | (c << 8) | d; }
-        public FourCC(string str) : this(str[0], str.Length > 1 ? str[1] : ' ', str.Length > 2 ? str[2] : ' ', str.Length > 3 ? str[3] : ' ') { }
-        public static implicit operator int(FourCC fourCC) => fourCC.m_Code;
-        public static implicit operator FourCC(int i) => new(i);
         public static bool operator ==(FourCC a, FourCC b) => a.m_Code == b.m_Code;
         public static bool operator !=(FourCC a, FourCC b) => a.m_Code != b.m_Code;
         public bool Equals(FourCC o) => m_Code == o.m_Code;
-        public override bool Equals(object o) => o is FourCC f && Equals(f);
-        public override int GetHashCode() => m_Code;
         public override string ToString() => $"{(char)(m_Code >> 24)}{(char)((m_Code >> 16) & 0xff)}{(char)((m_Code >> 8) & 0xff)}{(char)(m_Code & 0xff)}";
     }
 
     public interface IInputStateTypeInfo { FourCC format { get; } }
-    public interface IInputDeviceCommandInfo { FourCC typeStatic { get; } }
+    public interface IInputDeviceCommandInfo { }
 
     /// <summary>The 8-byte header every command starts with: its type and its full size.</summary>
     [StructLayout(LayoutKind.Explicit, Size = kBaseCommandSize)]
@@ -342,9 +318,6 @@ namespace UnityEngine.InputSystem.LowLevel
         [FieldOffset(0)] public FourCC type;
         [FieldOffset(4)] public int sizeInBytes;
         public InputDeviceCommand(FourCC type, int payloadSize = 0) { this.type = type; sizeInBytes = kBaseCommandSize + payloadSize; }
-        public int payloadSizeInBytes => sizeInBytes - kBaseCommandSize;
-        public void* payloadPtr { get { fixed (InputDeviceCommand* P = &this) return (byte*)P + kBaseCommandSize; } }
-        public FourCC typeStatic => default;
     }
 
     [StructLayout(LayoutKind.Explicit, Size = kSize)]
@@ -354,7 +327,6 @@ namespace UnityEngine.InputSystem.LowLevel
         internal const int kSize = InputDeviceCommand.kBaseCommandSize + 1;
         [FieldOffset(0)] public InputDeviceCommand baseCommand;
         [FieldOffset(8)] public bool isEnabled;
-        public FourCC typeStatic => Type;
         public static QueryEnabledStateCommand Create() => new() { baseCommand = new InputDeviceCommand(Type, 1) };
     }
 
@@ -365,7 +337,6 @@ namespace UnityEngine.InputSystem.LowLevel
         internal const int kSize = InputDeviceCommand.kBaseCommandSize + 1;
         [FieldOffset(0)] public InputDeviceCommand baseCommand;
         [FieldOffset(8)] public bool canRunInBackground;
-        public FourCC typeStatic => Type;
         public static QueryCanRunInBackground Create() => new() { baseCommand = new InputDeviceCommand(Type, 1) };
     }
 
@@ -373,7 +344,6 @@ namespace UnityEngine.InputSystem.LowLevel
     public struct KeyboardState : IInputStateTypeInfo
     {
         ulong Lo, Hi;
-        public KeyboardState(params Key[] pressedKeys) { Lo = Hi = 0; foreach (var K in pressedKeys) Set(K, true); }
         public FourCC format => new('K', 'E', 'Y', 'S');
         public void Set(Key key, bool state)
         {
@@ -383,8 +353,6 @@ namespace UnityEngine.InputSystem.LowLevel
             W = state ? W | Bit : W & ~Bit;
         }
         public bool Get(Key key) { int I = (int)key; return ((I < 64 ? Lo : Hi) & (1UL << (I & 63))) != 0; }
-        public void Press(Key key) => Set(key, true);
-        public void Release(Key key) => Set(key, false);
     }
 
     public enum MouseButton { Left, Right, Middle, Forward, Back }
@@ -394,7 +362,6 @@ namespace UnityEngine.InputSystem.LowLevel
         public Vector2 position, delta, scroll;
         /// <summary>A bit per MouseButton.</summary>
         public ushort buttons;
-        public ushort displayIndex, clickCount;
         public FourCC format => new('M', 'O', 'U', 'S');
         public MouseState WithButton(MouseButton button, bool state = true)
         {

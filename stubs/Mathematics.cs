@@ -19,7 +19,6 @@ namespace Unity.Mathematics
     {
         public float4 c0, c1, c2, c3;
         public float4x4(float4 c0, float4 c1, float4 c2, float4 c3) { this.c0 = c0; this.c1 = c1; this.c2 = c2; this.c3 = c3; }
-        public static readonly float4x4 identity = Matrix4x4.identity;
         public static implicit operator float4x4(Matrix4x4 m) => new(m.GetColumn(0), m.GetColumn(1), m.GetColumn(2), m.GetColumn(3));
         public static implicit operator Matrix4x4(float4x4 m) => new(m.c0, m.c1, m.c2, m.c3);
     }
@@ -27,7 +26,6 @@ namespace Unity.Mathematics
     public static class math
     {
         public static float4x4 mul(float4x4 a, float4x4 b) => (Matrix4x4)a * (Matrix4x4)b;
-        public static float4 mul(float4x4 a, float4 b) => (Matrix4x4)a * (Vector4)b;
     }
 }
 
@@ -40,13 +38,10 @@ namespace Unity.Collections
     {
         List<T> L;
         public NativeList(Allocator a) { L = new List<T>(); }
-        public NativeList(int capacity, Allocator a) { L = new List<T>(capacity); }
         public bool IsCreated => L != null;
         public int Length => L.Count;
         public T this[int i] { get => L[i]; set => L[i] = value; }
         public void Add(T v) => L.Add(v);
-        public void Clear() => L.Clear();
-        public void RemoveAt(int i) => L.RemoveAt(i);
         public void Dispose() => L = null;
     }
 }

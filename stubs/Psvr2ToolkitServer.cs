@@ -15,7 +15,7 @@ namespace StandIn
     /// Listens on 127.0.0.1 only. Answers the handshake (type 2) with its result (type 3: result byte,
     /// a zero, the IPC version) and gaze requests (type 4) with both eyes' gaze (type 5); keeps every
     /// other packet in Received. Knobs: RefuseHandshake, IpcVersion, SetGaze. Counters: Handshakes,
-    /// GazeRequests, Clients (open connections).
+    /// Clients (open connections).
     /// </summary>
     public static class Psvr2Server
     {
@@ -28,13 +28,12 @@ namespace StandIn
         public static ushort IpcVersion = 1;
         public static int Port { get; private set; }
         public static int Handshakes => Volatile.Read(ref HandshakeCount);
-        public static int GazeRequests => Volatile.Read(ref GazeCount);
         public static int Clients { get { lock (Open) return Open.Count; } }
 
         private static TcpListener Listener;
         private static Thread Acceptor;
         private static volatile bool Running;
-        private static int HandshakeCount, GazeCount;
+        private static int HandshakeCount;
         private static readonly List<TcpClient> Open = new();
         private static readonly List<(ushort Type, byte[] Payload)> Kept = new();
         private static readonly object GazeGate = new();
@@ -59,7 +58,7 @@ namespace StandIn
         {
             Stop();
             ClearReceived();
-            HandshakeCount = GazeCount = 0;
+            HandshakeCount = 0;
             Listener = new TcpListener(IPAddress.Loopback, Port);
             Listener.Start();
             Psvr2Server.Port = ((IPEndPoint)Listener.LocalEndpoint).Port;
@@ -117,7 +116,6 @@ namespace StandIn
                     }
                     else if (Type == RequestGaze)
                     {
-                        Interlocked.Increment(ref GazeCount);
                         Write(S, GazeResult, GazeBody());
                     }
                     else lock (Kept) Kept.Add((Type, Payload));

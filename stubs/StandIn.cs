@@ -12,13 +12,10 @@ namespace StandIn
         public Vector3 Position;
         public Quaternion Rotation = Quaternion.identity;
         public Vector3 Velocity;
-        public Vector3 AngularVelocity;
         /// <summary>Boolean actions by their short name, e.g. "Jump" for /actions/default/in/Jump.</summary>
         public readonly Dictionary<string, bool> Buttons = new();
         /// <summary>Vector2 actions by their short name.</summary>
         public readonly Dictionary<string, Vector2> Axes = new();
-        /// <summary>Single (analog) actions by their short name.</summary>
-        public readonly Dictionary<string, float> Analogs = new();
         /// <summary>Skeleton finger curls: thumb, index, middle, ring, pinky; null when the controller reports no hand.</summary>
         public float[] Curls;
         /// <summary>Every haptic pulse the controller was sent, in order.</summary>
@@ -56,10 +53,9 @@ namespace StandIn
                 C.Connected = true;
                 C.Position = Vector3.zero;
                 C.Rotation = Quaternion.identity;
-                C.Velocity = C.AngularVelocity = Vector3.zero;
+                C.Velocity = Vector3.zero;
                 C.Buttons.Clear();
                 C.Axes.Clear();
-                C.Analogs.Clear();
                 C.Curls = null;
                 C.Haptics.Clear();
             }

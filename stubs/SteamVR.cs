@@ -10,10 +10,7 @@ using UnityEngine;
 
 namespace Valve.VR
 {
-    public enum SteamVR_Input_Sources
-    {
-        Any, LeftHand, RightHand, LeftFoot, RightFoot, LeftShoulder, RightShoulder, Waist, Chest, Head, Gamepad, Camera, Keyboard, Treadmill
-    }
+    public enum SteamVR_Input_Sources { Any, LeftHand, RightHand }
 
     /// <summary>Input system state. Knobs: initialized (true once SteamVR input is up), Known (the manifest's action paths), Fault.</summary>
     public static class SteamVR_Input
@@ -23,7 +20,6 @@ namespace Valve.VR
         public static Exception Fault;
         public static readonly List<string> Known = SteamVR_Input_ActionSet_default.Names
             .Select(N => "/actions/default/in/" + N).Append("/actions/default/out/Haptic").ToList();
-        public static void Initialize(bool force = false) => initialized = true;
         /// <summary>Index + 1 of the path in Known (paths compare ignoring case); 0 when unknown.</summary>
         public static ulong HandleOf(string Path) => (ulong)(Known.FindIndex(P => string.Equals(P, Path, StringComparison.OrdinalIgnoreCase)) + 1);
     }
@@ -32,7 +28,7 @@ namespace Valve.VR
     {
         public string fullPath { get; private set; }
         public ulong handle { get; private set; }
-        /// <summary>The last path segment, e.g. "Jump" for /actions/default/in/Jump: the key into the device's Buttons/Axes/Analogs.</summary>
+        /// <summary>The last path segment, e.g. "Jump" for /actions/default/in/Jump: the key into the device's Buttons/Axes.</summary>
         public string ShortName { get; private set; }
 
         public static T Create<T>(string newActionPath) where T : SteamVR_Action, new()
@@ -53,8 +49,6 @@ namespace Valve.VR
             if (S != SteamVR_Input_Sources.RightHand && Headset.Left.Connected && (S == SteamVR_Input_Sources.Any || S == SteamVR_Input_Sources.LeftHand)) yield return Headset.Left;
             if (S != SteamVR_Input_Sources.LeftHand && Headset.Right.Connected && (S == SteamVR_Input_Sources.Any || S == SteamVR_Input_Sources.RightHand)) yield return Headset.Right;
         }
-
-        public override string ToString() => fullPath;
     }
 
     /// <summary>A button. Down/up edges compare with the state this action read on its previous frame.</summary>
@@ -74,9 +68,7 @@ namespace Valve.VR
         }
 
         public bool GetState(SteamVR_Input_Sources inputSource) => Read(inputSource).Now;
-        public bool GetLastState(SteamVR_Input_Sources inputSource) => Read(inputSource).Last;
         public bool GetStateDown(SteamVR_Input_Sources inputSource) { var R = Read(inputSource); return R.Now && !R.Last; }
-        public bool GetStateUp(SteamVR_Input_Sources inputSource) { var R = Read(inputSource); return !R.Now && R.Last; }
     }
 
     /// <summary>A stick or pad. Any gives the longer of the two hands' vectors.</summary>
@@ -98,7 +90,6 @@ namespace Valve.VR
         public Vector3 GetLocalPosition(SteamVR_Input_Sources inputSource) => One(inputSource)?.Position ?? Vector3.zero;
         public Quaternion GetLocalRotation(SteamVR_Input_Sources inputSource) => One(inputSource)?.Rotation ?? Quaternion.identity;
         public Vector3 GetVelocity(SteamVR_Input_Sources inputSource) => One(inputSource)?.Velocity ?? Vector3.zero;
-        public Vector3 GetAngularVelocity(SteamVR_Input_Sources inputSource) => One(inputSource)?.AngularVelocity ?? Vector3.zero;
         public bool GetPoseIsValid(SteamVR_Input_Sources inputSource) => One(inputSource) != null;
     }
 
@@ -150,8 +141,6 @@ namespace Valve.VR
         private static T In<T>(string Name) where T : SteamVR_Action, new() => SteamVR_Action.Create<T>("/actions/default/in/" + Name);
 
         public readonly SteamVR_Action_Pose Pose = In<SteamVR_Action_Pose>("Pose");
-        public readonly SteamVR_Action_Skeleton SkeletonLeftHand = In<SteamVR_Action_Skeleton>("SkeletonLeftHand");
-        public readonly SteamVR_Action_Skeleton SkeletonRightHand = In<SteamVR_Action_Skeleton>("SkeletonRightHand");
         public readonly SteamVR_Action_Boolean Shoot = In<SteamVR_Action_Boolean>("Shoot"), AltShoot = In<SteamVR_Action_Boolean>("AltShoot"),
             Punch = In<SteamVR_Action_Boolean>("Punch"), SwapArm = In<SteamVR_Action_Boolean>("SwapArm"), Whiplash = In<SteamVR_Action_Boolean>("Whiplash"),
             Jump = In<SteamVR_Action_Boolean>("Jump"), Dash = In<SteamVR_Action_Boolean>("Dash"), Slide = In<SteamVR_Action_Boolean>("Slide"),
@@ -170,7 +159,7 @@ namespace Valve.VR
 
     public enum ETrackedDeviceProperty
     {
-        Prop_Invalid = 0, Prop_TrackingSystemName_String = 1000, Prop_ControllerType_String = 7044,
+        Prop_Invalid = 0, Prop_ControllerType_String = 7044,
     }
     public enum ETrackedPropertyError { TrackedProp_Success = 0, TrackedProp_UnknownProperty = 2, TrackedProp_InvalidDevice = 3 }
     public enum ETrackedControllerRole { Invalid = 0, LeftHand = 1, RightHand = 2 }
@@ -188,7 +177,6 @@ namespace Valve.VR
             if (Device > 2 || (Hand != null && !Hand.Connected)) { Error = ETrackedPropertyError.TrackedProp_InvalidDevice; return null; }
             switch (Prop)
             {
-                case ETrackedDeviceProperty.Prop_TrackingSystemName_String: return "lighthouse";
                 case ETrackedDeviceProperty.Prop_ControllerType_String when Hand != null: return Headset.ControllerType;
                 default: Error = ETrackedPropertyError.TrackedProp_UnknownProperty; return null;
             }

@@ -8,15 +8,10 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions
-    {
-        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264, Left = 513, Center = 514, Right = 516, Justified = 520,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100,
-    }
+    public enum TextAlignmentOptions { TopLeft = 257, TopRight = 260, Center = 514, Right = 516 }
 
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+    [Flags] public enum FontStyles { Normal = 0, Bold = 1 }
+    public enum TextOverflowModes { Overflow, Truncate = 3 }
 
     public class TMP_FontAsset : ScriptableObject { }
 
@@ -36,15 +31,10 @@ namespace TMPro
         public bool enableAutoSizing { get; set; }
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
-        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-        public bool enableWordWrapping { get => textWrappingMode is TextWrappingModes.Normal or TextWrappingModes.PreserveWhitespace; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
+        public bool enableWordWrapping { get; set; } = true;
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
 
-        public float preferredWidth => GetPreferredValues(text).x;
-        public float preferredHeight => GetPreferredValues(text, rectTransform != null ? rectTransform.rect.width : float.PositiveInfinity, float.PositiveInfinity).y;
-        public Vector2 GetPreferredValues() => GetPreferredValues(text);
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(text, width, height);
         public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity);
 
         /// <summary>The widest line and the line count; with wrapping on, lines wider than width break by characters.
@@ -66,5 +56,4 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
-    public class TextMeshPro : TMP_Text { }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
     /// the parent (SetParent without keeping the world position) change, as the engine does.</summary>
     public class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
         internal Vector2 Amin = new(0.5f, 0.5f), Amax = new(0.5f, 0.5f), Pv = new(0.5f, 0.5f), Sd = new(100, 100), Ap;
         // The local position Ap was last matched with; a different one means the Transform was moved directly.
         Vector3 Seen;
@@ -54,7 +53,6 @@ namespace UnityEngine
         public Vector2 pivot { get => Pv; set => Keep(() => Pv = value); }
         public Vector2 sizeDelta { get => Driven(out var S) ? S : Sd; set => Keep(() => Sd = value); }
         public Vector2 anchoredPosition { get { Sync(P); return Ap; } set { Ap = value; Push(); } }
-        public Vector3 anchoredPosition3D { get => new(anchoredPosition.x, anchoredPosition.y, Lp.z); set { Lp.z = value.z; anchoredPosition = value; } }
 
         public Vector2 offsetMin
         {
@@ -75,14 +73,6 @@ namespace UnityEngine
                 var S = Driven(out var D) ? D : (Amax - Amin) * RectOf(P).size + Sd;
                 return new Rect(-S * Pv, S);
             }
-        }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            var S = Sd;
-            S[i] = size - RectOf(P).size[i] * (Amax[i] - Amin[i]);
-            sizeDelta = S;
         }
 
         /// <summary>Bottom left, top left, top right, bottom right.</summary>
@@ -108,10 +98,7 @@ namespace UnityEngine
         RenderMode Mode;
         float Sf = 1;
         public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100;
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
 
         /// <summary>Leaving screen space keeps the size the screen gave the canvas, as the engine does.</summary>
         public RenderMode renderMode
@@ -163,10 +150,7 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> Calls = new();
         public void AddListener(UnityAction call) => Calls.Add(call);
-        public void RemoveListener(UnityAction call) => Calls.Remove(call);
-        public void RemoveAllListeners() => Calls.Clear();
         public void Invoke() { foreach (var C in Calls.ToArray()) C(); }
-        internal int Count => Calls.Count;
     }
 }
 
@@ -177,16 +161,6 @@ namespace UnityEngine.EventSystems
         public virtual bool IsActive() => isActiveAndEnabled;
     }
 
-    public class BaseEventData { }
-    public class PointerEventData : BaseEventData
-    {
-        public enum InputButton { Left, Right, Middle }
-        public InputButton button { get; set; }
-        public Vector2 position { get; set; }
-    }
-    public interface IEventSystemHandler { }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
 }
 
 namespace UnityEngine.UI
@@ -201,31 +175,22 @@ namespace UnityEngine.UI
         public virtual bool raycastTarget { get; set; } = true;
         public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>(true);
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-        public bool maskable { get; set; } = true;
-    }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        float Fill = 1;
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public float fillAmount { get => Fill; set => Fill = Mathf.Clamp01(value); }
         public float pixelsPerUnitMultiplier { get; set; } = 1;
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new(0, 0, 1, 1);
     }
 
     public struct Navigation
@@ -240,7 +205,6 @@ namespace UnityEngine.UI
     {
         public bool interactable { get; set; } = true;
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
-        public Graphic targetGraphic { get; set; }
 
         public virtual bool IsInteractable()
         {
@@ -255,14 +219,10 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new();
-
-        void Press() { if (IsActive() && IsInteractable()) onClick.Invoke(); }
-        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Press(); }
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
     public class CanvasScaler : UIBehaviour
@@ -274,7 +234,6 @@ namespace UnityEngine.UI
         public Vector2 referenceResolution { get; set; } = new(800, 600);
         public float matchWidthOrHeight { get; set; }
         public float scaleFactor { get; set; } = 1;
-        public float referencePixelsPerUnit { get; set; } = 100;
 
         /// <summary>With screen size: 2 to the power of the log2 ratios of width and height mixed by
         /// matchWidthOrHeight; e.g. a 1920x1200 screen for 1920x1080 matched on height gives 1200/1080.</summary>
@@ -291,13 +250,8 @@ namespace UnityEngine.UI
         }
     }
 
-    public class GraphicRaycaster : UIBehaviour { }
     public class LayoutElement : UIBehaviour { }
     public class ContentSizeFitter : UIBehaviour { }
     public abstract class LayoutGroup : UIBehaviour { }
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup { }
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
     public class Shadow : UIBehaviour { }
-    public class Outline : Shadow { }
 }
