@@ -1,4 +1,4 @@
-// Stand-in for the game itself: its player, camera, weapons, fists, HUD and menu classes in the
+// Stand-in for the game itself: its player, camera, weapons, fists, HUD, menu and key-binding classes in the
 // global namespace. Plain fields as the plug-in reads them; methods the plug-in patches do their plain work.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
