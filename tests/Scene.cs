@@ -35,6 +35,8 @@ public abstract class Scene : IDisposable
         WindowsInput.InputSimulator.Clear();
         Paths.ConfigPath = Directory.CreateTempSubdirectory("vrplugin-test").FullName;
         ConfigJSON.Instance = new NewConfig();
+        // The menu's left-handed value at start is read once per process: settle it from the default config.
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Plugin.Systems.UI.VRSettingsMenu).TypeHandle);
     }
 
     /// <summary>Loads the plug-in and the game scene, then runs a frame so everything has started.</summary>
