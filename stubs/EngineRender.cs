@@ -145,6 +145,7 @@ public class Texture2D : Texture
     readonly Color[] Px; bool Readable = true;
     Color[] R => Readable ? Px : throw new UnityException($"Texture '{name}' is not readable");
     public Texture2D(int width, int height, TextureFormat format, bool mipChain) { base.width = width; base.height = height; Px = new Color[width * height]; }
+    public Color GetPixel(int x, int y) => R[y * width + x];
     public void SetPixel(int x, int y, Color c) { if (R != null && x >= 0 && y >= 0 && x < width && y < height) Px[y * width + x] = c; }
     public void SetPixels(Color[] c) => Array.Copy(c, R, Math.Min(c.Length, Px.Length));
     public void SetPixels32(Color32[] c) => SetPixels(c.Select(p => (Color)p).ToArray());

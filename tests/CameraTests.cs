@@ -205,6 +205,7 @@ public class CameraTests : Scene
         var T = typeof(MirrorStereoP).GetMethod("ShearPortalCamera", BindingFlags.NonPublic | BindingFlags.Static);
         T.Invoke(null, new object[] { new List<CodeInstruction>(), T });
         Assert.True(Logged("no match for portalCam.transform.SetPositionAndRotation"));
+        Assert.Equal(Matrix4x4.identity, MirrorStereoP.SkyProjection(null));
     }
 
     [Theory]

@@ -31,6 +31,7 @@ public abstract class Scene : IDisposable
         InputVars.TurnOffset = 0f;
         CameraConverterP.InstantFrame = -1;
         ComfortVignette.TestAmount = null;
+        typeof(StreamerOverlay).GetField("CachedFont", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
         BepInEx.Logging.Logger.Clear();
         WindowsInput.InputSimulator.Clear();
         Paths.ConfigPath = Directory.CreateTempSubdirectory("vrplugin-test").FullName;

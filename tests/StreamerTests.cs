@@ -38,10 +38,19 @@ public class StreamerTests : Scene
         Assert.Equal((1920, 1080), (StreamerView.Picture.width, StreamerView.Picture.height));
         Assert.True(CanvasOn);
         Assert.Equal("73", Part<TMP_Text>("Number").text);
+        // The screen takes the game's face, not the default one its own texts are born with.
+        var Face = new TMP_FontAsset();
+        Part<TMP_Text>("Number").font = new TMP_FontAsset();
+        Object.FindObjectsOfType<TMP_Text>().First(T => T.name == "Health").font = Face;
+        Run(1);
+        Assert.Same(Face, Part<TMP_Text>("Number").font);
 
         Parry(W);
         Run(70);
         Assert.Equal(25, Dots);
+        // A dot fills its 16-pixel sprite: white 4.5 pixels from the centre (7.5, 7.5).
+        var Dot = Overlay.GetComponentsInChildren<Image>().First(I => I.name == "Marker" && I.enabled).sprite.texture;
+        Assert.Equal(Color.white, Dot.GetPixel(7, 12));
         Run(5);
         Assert.Equal(0, Dots);
 

@@ -16,6 +16,7 @@ namespace Plugin.Systems.UI
         private readonly Vector3[] Points = new Vector3[4];
         private HookArm Hook;
         private LineRenderer LR;
+        private Material Mat;
 
         /// <summary>
         /// Does nothing while the marker option is off. The ring is a child of the hook's
@@ -42,10 +43,13 @@ namespace Plugin.Systems.UI
             LR.loop = true;
             LR.positionCount = Points.Length;
             LR.sortingLayerName = "AlwaysOnTop";
-            LR.material = new Material(Shader.Find("GUI/Text Shader"));
+            LR.material = Mat = new Material(Shader.Find("GUI/Text Shader"));
             LR.startColor = LR.endColor = MarkerColor;
             LR.enabled = false;
         }
+
+        // The material was made for this ring alone.
+        private void OnDestroy() => Destroy(Mat);
 
         private void LateUpdate()
         {

@@ -258,7 +258,8 @@ namespace Plugin.Systems.VRCamera
             FeedText.overflowMode = TextOverflowModes.Truncate;
 
             Sprite Ring64 = Sprite.Create(RingTexture(64, 21, 31), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
-            Sprite Dot64 = Sprite.Create(RingTexture(16, 0, 7), new Rect(0, 0, 16, 16), new Vector2(0.5f, 0.5f));
+            // Radii are given for 64 pixels: the dot's 28 is 7 of its 16.
+            Sprite Dot64 = Sprite.Create(RingTexture(16, 0, 28), new Rect(0, 0, 16, 16), new Vector2(0.5f, 0.5f));
 
             for (int i = 0; i < TrailDots; i++) Trail.Add(Marker(Dot64, 7));
             for (int i = 0; i < PathDots; i++) Path.Add(Marker(Dot64, 7));
@@ -508,6 +509,9 @@ namespace Plugin.Systems.VRCamera
             // the state as it was, so the change is tried again next frame.
             MirrorOff = !Mirror;
         }
+
+        // A screen destroyed while showing gives the headset its mirror back.
+        void OnDestroy() => SetMirror(true);
 
         void Letterbox()
         {
@@ -901,9 +905,9 @@ namespace Plugin.Systems.VRCamera
                 return CachedFont;
 
             foreach (TMP_Text t in Resources.FindObjectsOfTypeAll<TMP_Text>())
-                // Never this screen's own text, which carries the MonitorOnly mark on its root.
+                // Never this screen's own text, which carries the MonitorOnly mark on its canvas.
                 if (t != null && t.font != null
-                    && t.transform.root.GetComponent<MonitorOnly>() == null)
+                    && t.GetComponentInParent<MonitorOnly>(true) == null)
                     return CachedFont = t.font;
 
             // No game text found: fall back to TextMeshPro's default.

@@ -237,7 +237,9 @@ internal static class MirrorStereoP
 	//the camera's projection, with the current shear applied when this is the portal camera that was sheared
 	internal static Matrix4x4 SkyProjection(Camera Cam)
 	{
-		if (Cam == null || Cam != ShearedCamera)
+		if (Cam == null)
+			return Matrix4x4.identity;
+		if (Cam != ShearedCamera)
 			return Cam.projectionMatrix;
 		// Right-multiplying by the shear matches the view shear, giving P·S·V.
 		return Cam.projectionMatrix * Shear(ShearedK);
