@@ -40,8 +40,8 @@ namespace Plugin.Patches.ULTRAKILL
             var down = Vector3.down;
             // The player's custom gravity direction is followed only while its gravity mode is
             // enabled.
-            if (__instance.nmov.rb.TryGetCustomGravity(out var down2) && __instance.nmov.rb.GetCustomGravityMode()) 
-                down = down2;
+            if (__instance.nmov.rb.TryGetCustomGravity(out var customDown) && __instance.nmov.rb.GetCustomGravityMode()) 
+                down = customDown;
             
             coin.rb.SetCustomGravity(down.normalized * Physics.gravity.magnitude);
             coin.rb.SetCustomGravityMode(true);
@@ -64,13 +64,13 @@ namespace Plugin.Patches.ULTRAKILL
             if (!Vars.Config.MBP.CoinThrow)
                 return defToss;
             
-            var magic = Vars.Registered<VRArmsSystem>();
+            var arms = Vars.Registered<VRArmsSystem>();
             // Slower or unregistered tracking falls back to the default toss of 20 forward and 15
             // up.
-            if (magic == null || magic.PeakVelocity.magnitude < ThrowFrom)
+            if (arms == null || arms.PeakVelocity.magnitude < ThrowFrom)
                 return defToss;
             
-            var fromWorld = CameraConverterP.TrackingToWorld() * magic.PeakVelocity;
+            var fromWorld = CameraConverterP.TrackingToWorld() * arms.PeakVelocity;
             // Peak speed 3 gives 24. Peak speed 2 gives 16, which is clamped up to 20. The result
             // is capped at 35, and another 8 is added against gravity.
             return fromWorld.normalized * Mathf.Clamp(fromWorld.magnitude * LiftOnThrow, 20f, 35f) + -Down * LiftOnThrow;

@@ -11,7 +11,7 @@ static class ParryWarning
 {
     const float Reach = 4f;
     const float Gap = 0.12f;
-    const int ProjectileLayer = 1 << 14;
+    const int ProjectileMask = 1 << 14;
 
     /// <summary>
     /// Only the first 32 colliders in the sphere are checked each tick.
@@ -43,7 +43,7 @@ static class ParryWarning
         Vector3 Center = A.GunOffset.transform.position;
 
         // Trigger colliders count too, because of QueryTriggerInteraction.Collide.
-        int Count = Physics.OverlapSphereNonAlloc(Center, Reach, Found, ProjectileLayer, QueryTriggerInteraction.Collide);
+        int Count = Physics.OverlapSphereNonAlloc(Center, Reach, Found, ProjectileMask, QueryTriggerInteraction.Collide);
         for (int I = 0; I < Count; I++)
         {
             Collider C = Found[I];

@@ -25,8 +25,8 @@ namespace Plugin.Systems.Input
             try
             {
                 var Streaming = Path.Combine(Application.streamingAssetsPath, "SteamVR");
-                var File = Path.Combine(Streaming, "OpenVRSettings.asset");
-                if (!System.IO.File.Exists(File))
+                var SettingsFile = Path.Combine(Streaming, "OpenVRSettings.asset");
+                if (!File.Exists(SettingsFile))
                 {
                     Vars.Log.LogWarning("OpenVRSettings.asset is missing; the button layout cannot follow " +
                         "\"Left handed\".");
@@ -38,14 +38,14 @@ namespace Plugin.Systems.Input
                 {
                     // Without the mirrored manifest the line stays on actions.json, so it never
                     // points at a file that is absent.
-                    if (System.IO.File.Exists(Path.Combine(Streaming, "actions_lefthanded.json")))
+                    if (File.Exists(Path.Combine(Streaming, "actions_lefthanded.json")))
                         Wanted = LeftHanded;
                     else
                         Vars.Log.LogWarning("actions_lefthanded.json is missing (reinstall the mod); the " +
                             "buttons stay right handed.");
                 }
 
-                var Lines = System.IO.File.ReadAllLines(File);
+                var Lines = File.ReadAllLines(SettingsFile);
                 // Leading whitespace is ignored and the match is ordinal. Only the first matching
                 // line is used.
                 var Row = Array.FindIndex(Lines, L => L.TrimStart().StartsWith(Key, StringComparison.Ordinal));
@@ -66,7 +66,7 @@ namespace Plugin.Systems.Input
                 if (Lines[Row] != Rebuilt)
                 {
                     Lines[Row] = Rebuilt;
-                    System.IO.File.WriteAllLines(File, Lines);
+                    File.WriteAllLines(SettingsFile, Lines);
                 }
 
                 Vars.Log.LogInfo("Button layout: " + (Wanted == LeftHanded

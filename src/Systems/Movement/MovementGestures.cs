@@ -140,9 +140,9 @@ internal static class MovementGestures
 		}
 
 		// With the right-handed setting this reads the left controller.
-		var Left = !Vars.Config.Controllers.LeftHanded;
-		var Hand = Left ? LastLeft : LastRight;
-		var Velocity = Left ? LeftVelocity : RightVelocity;
+		var ArmIsLeft = !Vars.Config.Controllers.LeftHanded;
+		var Hand = ArmIsLeft ? LastLeft : LastRight;
+		var Velocity = ArmIsLeft ? LeftVelocity : RightVelocity;
 		// Toward the head, not straight forward - yanks don't line up with the camera.
 		var Pull = Head - Hand;
 		Pull.y = 0f;

@@ -192,7 +192,7 @@ namespace Plugin.Systems.UI
             int Now = ActiveChildren();
             // The limit is shared by all canvases. Once reached, the snapshot is no longer
             // refreshed either.
-            bool Rare = ChangesLogged < MaxChangeLogs;
+            bool MayLog = ChangesLogged < MaxChangeLogs;
 
             if (!Vars.IsPlayerFrozen)
             {
@@ -200,7 +200,7 @@ namespace Plugin.Systems.UI
                 RecenterNext = true;
                 // This keeps the snapshot current, so the first frozen log shows only the change
                 // that triggered it.
-                if (Now != LastChildren && Rare) RememberActive();
+                if (Now != LastChildren && MayLog) RememberActive();
             }
             else
             {
@@ -212,7 +212,7 @@ namespace Plugin.Systems.UI
                     RecenterNext = false;
                     if (Away || FirstChange) Recenter();
 
-                    if (Rare)
+                    if (MayLog)
                     {
                         ChangesLogged++;
                         // ChangedChildren also refreshes the snapshot. Off and Edge describe the

@@ -125,11 +125,11 @@ namespace Plugin.Systems.UI
             transform.rotation = Quaternion.LookRotation(Aim - Head, UpVec);
             // A panel 400 units wide gives 0.1 / 400 = 0.00025 per unit, so it shows 0.1 m wide.
             float Unit = PanelWidth / ContentWidth;
-            Vector3 Parent = transform.parent != null ? transform.parent.lossyScale : Vector3.one;
-            if (Parent.x == 0f || Parent.y == 0f || Parent.z == 0f) return;
+            Vector3 ParentScale = transform.parent != null ? transform.parent.lossyScale : Vector3.one;
+            if (ParentScale.x == 0f || ParentScale.y == 0f || ParentScale.z == 0f) return;
             // Dividing by the parent's world scale makes this object's world scale come out at
             // Unit. A zero axis would divide by zero, hence the return above.
-            transform.localScale = new Vector3(Unit / Parent.x, Unit / Parent.y, Unit / Parent.z);
+            transform.localScale = new Vector3(Unit / ParentScale.x, Unit / ParentScale.y, Unit / ParentScale.z);
             // Rotation and scale must be set first: TransformVector uses them to carry the content
             // centre, not the pivot, onto the wrist point.
             transform.position = Aim - transform.TransformVector(ContentCenter);

@@ -32,7 +32,7 @@ internal sealed class ComfortVignette : MonoBehaviour
     /// -1 lies more than 0.01 from any span (the smallest is 0.72), so the first LateUpdate always
     /// writes UVs.
     /// </summary>
-    private static float LastZoom = -1f;
+    private static float LastSpan = -1f;
 
     internal static float? TestAmount;
     private static Vector3 LastVelocity;
@@ -58,7 +58,7 @@ internal sealed class ComfortVignette : MonoBehaviour
         {
             Build();
         }
-        LastZoom = -1f;
+        LastSpan = -1f;
 
         var quad = new GameObject("VRTRAKILL Comfort Vignette", typeof(MeshFilter), typeof(MeshRenderer));
         quad.layer = 13;
@@ -149,13 +149,13 @@ internal sealed class ComfortVignette : MonoBehaviour
 
         // A wider UV span shrinks the clear circle; the red damage edge
         // keeps a fixed, wide opening.
-        float near = Mathf.Lerp(0.72f, 4.26f, redWins ? 0.1f : Amount);
+        float span = Mathf.Lerp(0.72f, 4.26f, redWins ? 0.1f : Amount);
         // Rewriting UVs allocates arrays, so changes of 0.01 or less are skipped.
-        if (Mathf.Abs(near - LastZoom) > 0.01f)
+        if (Mathf.Abs(span - LastSpan) > 0.01f)
         {
-            LastZoom = near;
-            float min = 0.5f - 0.5f * near;
-            float max = 0.5f + 0.5f * near;
+            LastSpan = span;
+            float min = 0.5f - 0.5f * span;
+            float max = 0.5f + 0.5f * span;
             Quad.uv = new[] { new Vector2(min, min), new Vector2(max, min), new Vector2(max, max), new Vector2(min, max) };
         }
 
@@ -185,11 +185,11 @@ internal sealed class ComfortVignette : MonoBehaviour
                 var velocity = movement.rb.velocity;
 
                 // Vertical speed counts half.
-                var horizontal = velocity;
-                horizontal.y *= 0.5f;
+                var weighted = velocity;
+                weighted.y *= 0.5f;
                 // 12 maps to 0 and 35 maps to 1, so 23.5 gives 0.5. Falling straight down at 30
                 // counts as 15, giving about 0.13.
-                target = Mathf.InverseLerp(12f, 35f, horizontal.magnitude);
+                target = Mathf.InverseLerp(12f, 35f, weighted.magnitude);
 
                 if (movement.boost)
                 {

@@ -340,18 +340,18 @@ namespace Plugin.Systems.VRCamera
             }
 
             string Overlay = Plugin.Vars.Config.StreamerView.Overlay;
-            bool On2 = Overlay != "Off";
+            bool OverlayOn = Overlay != "Off";
 
             float Now = Time.unscaledTime;
             // The gaze shows always in "Always" mode, and otherwise only for 1 s after a parry.
-            UpdateGaze(Cam, On2 && (Overlay == "Always" || Now - LastParryTime < 1f));
+            UpdateGaze(Cam, OverlayOn && (Overlay == "Always" || Now - LastParryTime < 1f));
             // With the overlay off, an age of 10 s is passed, well past the 0.8 s fade, so the
             // path and its label stay hidden.
-            UpdateParry(Cam, On2 ? Now - LastParryTime : 10f);
+            UpdateParry(Cam, OverlayOn ? Now - LastParryTime : 10f);
 
             float WarnAge = Now - LastWarningTime;
             // The prompt fades linearly over 0.3 s after a warning and is gone after that.
-            SetText(WarningText, On2 && WarnAge < 0.3f ? "PARRY" : null, new Color(1, 0.85f, 0.2f, 1 - WarnAge / 0.3f));
+            SetText(WarningText, OverlayOn && WarnAge < 0.3f ? "PARRY" : null, new Color(1, 0.85f, 0.2f, 1 - WarnAge / 0.3f));
 
             bool Always = Overlay == "Always";
             string Gun = Always ? AdaptiveTriggers.Describe(true) : null;

@@ -145,8 +145,8 @@ internal sealed class StreamerView : MonoBehaviour
         }
 
         var T = World.transform;
-        var XF = T.position;
-        var XProj = T.rotation;
+        var SavedPos = T.position;
+        var SavedRot = T.rotation;
         // The world camera borrows the raw eye pose for this draw. The finally block puts back the
         // smoothed pose.
         T.SetPositionAndRotation(L.transform.position, L.transform.rotation);
@@ -161,7 +161,7 @@ internal sealed class StreamerView : MonoBehaviour
         }
         finally
         {
-            T.SetPositionAndRotation(XF, XProj);
+            T.SetPositionAndRotation(SavedPos, SavedRot);
         }
     }
 

@@ -11,7 +11,7 @@ namespace Plugin.Patches.ULTRAKILL
     /// all of its work.
     /// </summary>
     [HarmonyPatch(typeof(DualWieldPickup))]
-    internal class DuelWieldP
+    internal class DualWieldP
     {
         [HarmonyPrefix]
         [HarmonyPatch(nameof(DualWieldPickup.PickedUp))]
