@@ -26,9 +26,7 @@ namespace Plugin.Patches.ULTRAKILL
             if (!__instance.infiniteUses)
                 __instance.gameObject.SetActive(false);
             
-            var player = MonoSingleton<PlayerTracker>.Instance.playerType;
-            
-            if (player == PlayerType.Platformer)
+            if (MonoSingleton<PlayerTracker>.Instance.playerType == PlayerType.Platformer)
             {
                 // Platformer mode gets three extra hits instead of a weapon copy.
                 MonoSingleton<PlatformerMovement>.Instance.AddExtraHit(3);

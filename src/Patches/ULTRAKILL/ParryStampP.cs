@@ -37,7 +37,7 @@ namespace Plugin.Patches.ULTRAKILL
             StreamerOverlay.LastParryFrom = __state;
             // The path ends on the first wall along the new heading, or 100 m out.
             StreamerOverlay.LastParryTo = Physics.Raycast(__state, Ahead, out RaycastHit Hit, Reach,
-                (int)LayerMaskDefaults.Get(LMD.EnvironmentAndBig), QueryTriggerInteraction.Ignore)
+                LayerMaskDefaults.Get(LMD.EnvironmentAndBig), QueryTriggerInteraction.Ignore)
                 ? Hit.point : __state + Ahead * Reach;
         }
     }

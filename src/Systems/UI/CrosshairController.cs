@@ -67,7 +67,7 @@ namespace Plugin.Systems.UI
             }
 
             if (Physics.Raycast(Aim.position, Aim.forward, out RaycastHit Hit, Reach,
-                    (int)LayerMaskDefaults.Get(LMD.EnvironmentAndBig), QueryTriggerInteraction.Ignore))
+                    LayerMaskDefaults.Get(LMD.EnvironmentAndBig), QueryTriggerInteraction.Ignore))
             {
                 return Mathf.Max(Closest, Hit.distance);
             }

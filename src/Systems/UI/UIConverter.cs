@@ -5,7 +5,7 @@ namespace Plugin.Systems.UI
     /// <summary>Puts screen canvases into the world for the headset.</summary>
     internal static class UIConverter
     {
-        private const int UILayer = 5;
+        internal const int UILayer = 5;
 
         /// <summary>
         /// Makes the canvas a world-space canvas drawn by the UI camera and the pointer's target.

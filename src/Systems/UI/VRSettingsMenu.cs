@@ -90,7 +90,7 @@ namespace Plugin.Systems.UI
             /* A title above the toggles - copied off a button's label so the font, size and
             colour are the game's. */
             TMPro.TMP_Text Banner = Instantiate(
-                ((Component)B.GetComponentInChildren<TMPro.TMP_Text>(true)).gameObject, Column, false
+                B.GetComponentInChildren<TMPro.TMP_Text>(true).gameObject, Column, false
             ).GetComponent<TMPro.TMP_Text>();
             RectTransform BT = (RectTransform)Banner.transform;
             BT.anchorMin = BT.anchorMax = new Vector2(0.5f, 1f);
@@ -332,7 +332,7 @@ namespace Plugin.Systems.UI
             if (Mode == RenderMode.ScreenSpaceOverlay)
             {
                 UIConverter.ConvertCanvas(C, false, false);
-                VRTRAKILL.Utilities.Unity.RecursiveChangeLayer(C.gameObject, 5);
+                VRTRAKILL.Utilities.Unity.RecursiveChangeLayer(C.gameObject, UIConverter.UILayer);
             }
             Vars.Log.LogInfo($"Cheat menu: \"{Shown.name}\" on canvas \"{C.name}\", {Mode}{(Mode == RenderMode.ScreenSpaceOverlay ? ", converted for VR" : "")}, active {Shown.activeInHierarchy}.");
         }

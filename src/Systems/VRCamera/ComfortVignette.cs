@@ -115,7 +115,7 @@ internal sealed class ComfortVignette : MonoBehaviour
         Mat.SetInt("unity_GUIZTestMode", (int)CompareFunction.Always);
 
         // 0.25 × tan 80° ≈ 1.42, so the quad is about 2.84 units wide.
-        float half = Distance * Mathf.Tan(1.3962634f);
+        float half = Distance * Mathf.Tan(80f * Mathf.Deg2Rad);
         Quad = new Mesh { name = "VRTRAKILL vignette quad" };
         Quad.vertices = new[]
         {

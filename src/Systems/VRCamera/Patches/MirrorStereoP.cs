@@ -62,10 +62,9 @@ internal static class MirrorStereoP
 	{
 		// Prepass views are sheared only once the transpiler hooked the camera, so the prepass and
 		// the portal camera agree.
-		if (!Enabled || !CameraHooked || Broken || __instance.scene is not { } Scene)
+		if (!Enabled || !CameraHooked || Broken || __instance.scene is null)
 			return;
-		float K;
-		K = ShearOf(__instance);
+		float K = ShearOf(__instance);
 		if (K == 0f)
 			return;
 		try
