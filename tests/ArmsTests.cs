@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Plugin.Tests;
 
-/// <summary>Issue 4: hands, arms and weapons on the controllers.</summary>
+/// <summary>Hands, arms and weapons on the controllers.</summary>
 public class ArmsTests : Scene
 {
     static void Near(Vector3 E, Vector3 A) => Assert.True(Vector3.Distance(E, A) < 1e-3f, $"{E} vs {A}");

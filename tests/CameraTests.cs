@@ -16,7 +16,7 @@ using static ULTRAKILL.Portal.PortalRenderV2;
 
 namespace Plugin.Tests;
 
-/// <summary>Issue 3: the VR camera.</summary>
+/// <summary>The VR camera.</summary>
 public class CameraTests : Scene
 {
 

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Plugin.Tests;
 
-/// <summary>Issue 6: haptics, heartbeat, parry warning, PSVR2 adaptive triggers and eye gaze.</summary>
+/// <summary>Haptics, heartbeat, parry warning, PSVR2 adaptive triggers and eye gaze.</summary>
 public class FeedbackTests : Scene
 {
     static Controller L => Headset.Left;
@@ -144,9 +144,9 @@ public class FeedbackTests : Scene
         float Max = 0f;
         for (int I = 0; I < 150; I++) { Run(); Max = Mathf.Max(Max, LowHealth.EdgeAlpha); }
         var Beats = Onsets(R, H => Mathf.Abs(H.Amplitude - First) < 1e-4f);
-        var Seconds = Onsets(R, H => Mathf.Abs(H.Amplitude - Second) < 1e-4f);
+        var SecondBeats = Onsets(R, H => Mathf.Abs(H.Amplitude - Second) < 1e-4f);
         Assert.InRange((Beats[1] - Beats[0]) / 90f, Gap - 0.012f, Gap + 0.012f);
-        Assert.InRange((Seconds[0] - Beats[0]) / 90f, 0.19f, 0.215f);
+        Assert.InRange((SecondBeats[0] - Beats[0]) / 90f, 0.19f, 0.215f);
         Assert.InRange(Max, Peak - 0.01f, Peak);
     }
 
@@ -243,7 +243,7 @@ public class FeedbackTests : Scene
         finally { Done(); }
     }
 
-    // Issue 15: with ParryAim "Eyes" a parry heads along the gaze turned by the left eye, path and label follow; otherwise the game's aim stays.
+    // With ParryAim "Eyes" a parry heads along the gaze turned by the left eye, path and label follow; otherwise the game's aim stays.
     [Fact]
     public void ParryAimedByTheEyes()
     {

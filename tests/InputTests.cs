@@ -12,15 +12,15 @@ using Xunit;
 
 namespace Plugin.Tests;
 
-/// <summary>Issue 5: VR buttons into game input, turning, gestures, movement multipliers, left-handed layout.</summary>
+/// <summary>VR buttons into game input, turning, gestures, movement multipliers, left-handed layout.</summary>
 public class InputTests : Scene, IDisposable
 {
-    static readonly string Assets0 = Application.streamingAssetsPath;
+    static readonly string OriginalAssetsPath = Application.streamingAssetsPath;
     const string Line = @"ActionManifestFileRelativeFilePath: StreamingAssets\SteamVR\actions";
 
     void IDisposable.Dispose()
     {
-        Application.streamingAssetsPath = Assets0;
+        Application.streamingAssetsPath = OriginalAssetsPath;
         Dispose();
     }
 
@@ -45,7 +45,7 @@ public class InputTests : Scene, IDisposable
         return Asset;
     }
 
-    [Fact] // Job 1: buttons reach the keys the game binds on the virtual keyboard and mouse (also unfocused); quit lets go.
+    [Fact] // Buttons reach the keys the game binds on the virtual keyboard and mouse (also unfocused); quit lets go.
     public void ButtonsReachGameInput()
     {
         Started();
@@ -105,7 +105,7 @@ public class InputTests : Scene, IDisposable
         Assert.Empty(InputSimulator.HeldKeys);
     }
 
-    [Fact] // Job 2: one push of the turn stick turns the eyes by SnapAngles.
+    [Fact] // One push of the turn stick turns the eyes by SnapAngles.
     public void TurnStickTurnsView()
     {
         Started();
@@ -139,7 +139,7 @@ public class InputTests : Scene, IDisposable
         Assert.Equal(0f, Turned(T));
     }
 
-    [Fact] // Job 3: ducking on the ground holds the slide key; standing back up releases it.
+    [Fact] // Ducking on the ground holds the slide key; standing back up releases it.
     public void CrouchHoldsSlide()
     {
         Started();
@@ -197,7 +197,7 @@ public class InputTests : Scene, IDisposable
         Assert.Equal(1, Pulls());
     }
 
-    [Fact] // Job 4: a new player's walk speed, jump and wall-jump power are scaled once.
+    [Fact] // A new player's walk speed, jump and wall-jump power are scaled once.
     public void MultipliersScaleNewPlayerOnce()
     {
         ConfigJSON.Serialize(new NewConfig { MovementMultiplier = 2f, JumpMultiplier = 1.5f });
@@ -208,7 +208,7 @@ public class InputTests : Scene, IDisposable
             Assert.Equal((1500f, 135f, 225f), (M.walkSpeed, M.jumpPower, M.wallJumpPower));
     }
 
-    [Fact] // Job 5: the start points the manifest line at actions_lefthanded.json, keeping its indent.
+    [Fact] // The start points the manifest line at actions_lefthanded.json, keeping its indent.
     public void LeftHandedSelectsMirroredManifest()
     {
         var Asset = Manifest("    " + Line + ".json", true);

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Plugin.Tests;
 
-/// <summary>Issue 2: the start as the loader runs it.</summary>
+/// <summary>The start as the loader runs it.</summary>
 public class StartTests : Scene
 {
     [Fact]

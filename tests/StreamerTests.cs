@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Plugin.Tests;
 
-/// <summary>Issue 8: the streamer view and its overlay on the monitor.</summary>
+/// <summary>The streamer view and its overlay on the monitor.</summary>
 public class StreamerTests : Scene
 {
     static StreamerOverlay Overlay => Object.FindObjectOfType<StreamerOverlay>();
@@ -28,9 +28,9 @@ public class StreamerTests : Scene
         W.Feedbacker.ParryProjectile(Shot.GetComponent<Projectile>());
     }
 
-    // The issue's result: 1920x1080 picture, overlay on with the player's hp, parry path for 0.8 s, overlay kept alive.
+    // 1920x1080 picture, overlay on with the player's hp, parry path for 0.8 s, overlay kept alive.
     [Fact]
-    public void ResultToSee()
+    public void OverlayShowsHpAndParryPathAndIsKeptAlive()
     {
         var W = Started();
         W.Movement.hp = 73;

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Plugin.Tests;
 
-/// <summary>Issue 7: menus and HUD in VR.</summary>
+/// <summary>Menus and HUD in VR.</summary>
 public class UiTests : Scene
 {
     public UiTests()
